@@ -301,7 +301,7 @@ public class CommandService
         // "--filter", and every other keyword is a plain substring anywhere in the arguments, so
         // "info" or "status" inside a container name would also match.
         return (arguments.Contains("ps") && (arguments.Contains("--filter") || arguments.Contains("-f")) && arguments.Contains("--format")) ||
-               arguments.Contains("-f 'PELDETEC-App.app'") ||
+               arguments.Contains("-f PELDETEC-App.app") ||
                arguments.Contains("--version") ||
                arguments.Contains("info") ||
                arguments.Contains("status");

@@ -1,3 +1,4 @@
+using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using OA_Launcher.Models;
 
@@ -23,6 +24,7 @@ public class ComponentMonitor : IDisposable
     /// </summary>
     private StatusType _previousOAAppStatus = StatusType.Stopped;
     private readonly Dictionary<string, StatusType> _componentStatuses = new();
+    private readonly Dictionary<string, string> _componentVersions = new();
 
     public ComponentMonitor(CommandService commandService, LaunchService launchService)
     {
@@ -60,6 +62,22 @@ public class ComponentMonitor : IDisposable
         }
         
         return _versionSubjects[componentName];
+    }
+    
+    /// <summary>
+    /// The component's version from its next check, or the last one seen when no check reports
+    /// one within 20 seconds.
+    /// </summary>
+    public async Task<string> GetComponentVersionAsync(string componentName)
+    {
+        try
+        {
+            return await GetVersionObservable(componentName).FirstAsync().Timeout(TimeSpan.FromSeconds(20));
+        }
+        catch (TimeoutException)
+        {
+            return _componentVersions.TryGetValue(componentName, out var version) ? version : string.Empty;
+        }
     }
     
     /// <summary>
@@ -252,7 +270,7 @@ public class ComponentMonitor : IDisposable
         try
         {
             // Check if PELDETEC-App is running using pgrep
-            var result = await _commandService.RunCommandAsync("pgrep", "-f 'PELDETEC-App.app'");
+            var result = await _commandService.RunCommandAsync("pgrep", "-f PELDETEC-App.app");
             // A zero exit code with empty output is still treated as not running.
             bool isRunning = result.Success && !string.IsNullOrWhiteSpace(result.Output);
             
@@ -452,6 +470,7 @@ public class ComponentMonitor : IDisposable
     /// <param name="version">New version</param>
     private void UpdateVersion(string componentName, string version)
     {
+        _componentVersions[componentName] = version;
         if (_versionSubjects.TryGetValue(componentName, out var subject))
         {
             subject.OnNext(version);

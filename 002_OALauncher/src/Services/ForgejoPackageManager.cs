@@ -54,7 +54,7 @@ namespace OA_Launcher.Services
 
         public ForgejoPackageManager(CommandService commandService)
         {
-            _forgejoBaseUrl = "https://git.forge.example";
+            _forgejoBaseUrl = Environment.GetEnvironmentVariable("OA_PACKAGE_HOST_URL") ?? "https://git.forge.example";
             _commandService = commandService;
             var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             _binDir = Path.Combine(home, "appstore", "bin");

@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using CliWrap.Buffered;
 using OA_Launcher.Models;
 
 namespace OA_Launcher.Services
@@ -374,14 +375,11 @@ namespace OA_Launcher.Services
         /// <returns>Current database version or null if unable to determine</returns>
         private async Task<string> GetCurrentDatabaseVersionAsync(string dbPath)
         {
-            await Task.CompletedTask;
-            
-            TracingUtility.AddEvent("database.version_query_placeholder", new System.Collections.Generic.Dictionary<string, object>
-            {
-                ["note"] = "This method needs SQLite integration to query database_version table",
-                ["path"] = dbPath
-            });
-            return null;
+            var result = await CliWrap.Cli.Wrap("sqlite3")
+                .WithArguments(new[] { dbPath, "SELECT version FROM database_version ORDER BY rowid DESC LIMIT 1;" })
+                .WithValidation(CliWrap.CommandResultValidation.None)
+                .ExecuteBufferedAsync();
+            return result.ExitCode == 0 ? result.StandardOutput.Trim() : null;
         }
         
         /// <summary>
@@ -390,7 +388,7 @@ namespace OA_Launcher.Services
         /// <param name="url">URL to fetch release information from</param>
         /// <param name="cancellationToken">Cancellation token</param>
         /// <returns>Release information or null if failed to fetch</returns>
-        private async Task<Release> GetReleaseFromUrlAsync(string url, CancellationToken cancellationToken = default)
+        public async Task<Release> GetReleaseFromUrlAsync(string url, CancellationToken cancellationToken = default)
         {
             if (string.IsNullOrEmpty(url))
             {

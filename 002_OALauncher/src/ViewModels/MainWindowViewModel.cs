@@ -4,7 +4,7 @@ using System.Reactive.Linq;
 using Avalonia.Threading;
 using OA_Launcher.Models;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using System.Diagnostics;
 using System.Reflection;
 using OA_Launcher.Services;
@@ -22,72 +22,72 @@ namespace OA_Launcher.ViewModels
     /// Dispose stops. Most state changes are pushed to the UI thread through SetUIProperty or
     /// Dispatcher.UIThread.Post.
     /// </summary>
-    public class MainWindowViewModel : ViewModelBase, IDisposable
+    public partial class MainWindowViewModel : ViewModelBase, IDisposable
     {
         public string AppName { get; }
 
         [Reactive]
-        public string CurrentVersion { get; set; }
+        public partial string CurrentVersion { get; set; }
 
         [Reactive]
-        public string LatestVersion { get; set; }
+        public partial string LatestVersion { get; set; }
 
         [Reactive]
-        public double DownloadProgress { get; set; }
+        public partial double DownloadProgress { get; set; }
         
         public ObservableCollection<string> Environments { get; }
         
         [Reactive]
-        public string SelectedEnvironment { get; set; }
+        public partial string SelectedEnvironment { get; set; }
         
         [Reactive]
-        public string StatusMessage { get; set; }
+        public partial string StatusMessage { get; set; }
         
         public ObservableCollection<AppVersion> AvailableVersions { get; }
         public ObservableCollection<DependencyStatus> Dependencies { get; }
         
         [Reactive]
-        public bool IsLaunching { get; set; }
+        public partial bool IsLaunching { get; set; }
         
         [Reactive]
-        public bool DownloadFailed { get; set; }
+        public partial bool DownloadFailed { get; set; }
 
         public ObservableCollection<string> LogMessages { get; }
         
         public ObservableCollection<LaunchStep> LaunchSteps { get; }
         
         [Reactive]
-        public LaunchStep CurrentStep { get; set; }
+        public partial LaunchStep CurrentStep { get; set; }
         
         [Reactive]
-        public long TotalDownloadSize { get; set; }
+        public partial long TotalDownloadSize { get; set; }
         
         [Reactive]
-        public long DownloadedBytes { get; set; }
+        public partial long DownloadedBytes { get; set; }
         
         [Reactive]
-        public string DownloadedSize { get; set; } = string.Empty;
+        public partial string DownloadedSize { get; set; } = string.Empty;
         
         [Reactive]
-        public string DownloadSizeInfo { get; set; }
+        public partial string DownloadSizeInfo { get; set; }
         
         [Reactive]
-        public string DownloadingItemVersion { get; set; }
+        public partial string DownloadingItemVersion { get; set; }
         
         [Reactive]
-        public string DownloadingItemName { get; set; }
+        public partial string DownloadingItemName { get; set; }
 
         [Reactive]
-        public bool IsDownloading { get; private set; }
+        public partial bool IsDownloading { get; private set; }
         
         [Reactive]
-        public bool IsLauncherDownloading { get; private set; }
+        public partial bool IsLauncherDownloading { get; private set; }
         
         [Reactive]
-        public bool IsUpdating { get; private set; }
+        public partial bool IsUpdating { get; private set; }
 
         [Reactive]
-        public bool IsUpdateAvailable { get; set; }
+        public partial bool IsUpdateAvailable { get; set; }
 
         public ReactiveCommand<Unit, Unit> LaunchCommand { get; }
         public ReactiveCommand<Unit, Unit> RetryDownloadCommand { get; }
@@ -100,109 +100,109 @@ namespace OA_Launcher.ViewModels
         public ReactiveCommand<Unit, Unit> CancelEnvironmentSwitchDownloadCommand { get; }
 
         [Reactive]
-        public string OAAppCurrentVersion { get; set; }
+        public partial string OAAppCurrentVersion { get; set; }
         
         [Reactive]
-        public string OALauncherCurrentVersion { get; set; }
+        public partial string OALauncherCurrentVersion { get; set; }
 
         [Reactive]
-        public string OAAppLatestVersion { get; set; }
+        public partial string OAAppLatestVersion { get; set; }
 
         [Reactive]
-        public string OAEnvironment { get; set; }
+        public partial string OAEnvironment { get; set; }
 
         [Reactive]
-        public string OAAppChangelog { get; set; }
+        public partial string OAAppChangelog { get; set; }
 
         [Reactive]
-        public bool ShowChangelog { get; set; }
+        public partial bool ShowChangelog { get; set; }
 
         [Reactive]
-        public bool IsOAAppInstalled { get; set; }
+        public partial bool IsOAAppInstalled { get; set; }
 
         [Reactive]
-        public bool ShowLogs { get; set; }
+        public partial bool ShowLogs { get; set; }
 
         [Reactive]
-        public bool IsOAAppRunning { get; private set; }
+        public partial bool IsOAAppRunning { get; private set; }
         
         [Reactive]
-        public bool IsServiceShuttingDown { get; private set; }
+        public partial bool IsServiceShuttingDown { get; private set; }
         
         [Reactive]
-        public string ServiceStatusMessage { get; private set; }
+        public partial string ServiceStatusMessage { get; private set; }
 
         [Reactive]
-        public bool IsDatabaseUpdateAvailable { get; set; }
+        public partial bool IsDatabaseUpdateAvailable { get; set; }
 
         [Reactive]
-        public bool IsServiceAppstoreUpdateAvailable { get; set; }
+        public partial bool IsServiceAppstoreUpdateAvailable { get; set; }
 
         [Reactive]
-        public string DatabaseCurrentVersion { get; set; }
+        public partial string DatabaseCurrentVersion { get; set; }
 
         [Reactive]
-        public string DatabaseLatestVersion { get; set; }
+        public partial string DatabaseLatestVersion { get; set; }
 
         [Reactive]
-        public string ServiceAppstoreCurrentVersion { get; set; }
+        public partial string ServiceAppstoreCurrentVersion { get; set; }
 
         [Reactive]
-        public string ServiceAppstoreLatestVersion { get; set; }
+        public partial string ServiceAppstoreLatestVersion { get; set; }
 
         [Reactive]
-        public bool IsLaunchButtonVisible { get; set; }
+        public partial bool IsLaunchButtonVisible { get; set; }
 
         [Reactive]
-        public int LauncherVersionClickCount { get; set; }
+        public partial int LauncherVersionClickCount { get; set; }
 
         [Reactive]
-        public bool ShowEnvironmentsPopup { get; set; }
+        public partial bool ShowEnvironmentsPopup { get; set; }
 
         [Reactive]
-        public bool ShowEnvironmentConfirmation { get; set; }
+        public partial bool ShowEnvironmentConfirmation { get; set; }
 
         [Reactive]
-        public string PendingEnvironmentSwitch { get; set; }
+        public partial string PendingEnvironmentSwitch { get; set; }
 
         [Reactive]
-        public bool ShowEnvironmentSwitchDownload { get; set; }
+        public partial bool ShowEnvironmentSwitchDownload { get; set; }
 
         [Reactive]
-        public double EnvironmentSwitchProgress { get; set; }
+        public partial double EnvironmentSwitchProgress { get; set; }
 
         [Reactive]
-        public string EnvironmentSwitchSizeInfo { get; set; }
+        public partial string EnvironmentSwitchSizeInfo { get; set; }
 
         [Reactive]
-        public string EnvironmentSwitchVersion { get; set; }
+        public partial string EnvironmentSwitchVersion { get; set; }
 
         [Reactive]
-        public string QAButtonText { get; set; }
+        public partial string QAButtonText { get; set; }
 
         [Reactive]
-        public string UATButtonText { get; set; }
+        public partial string UATButtonText { get; set; }
 
         [Reactive]
-        public string PRODButtonText { get; set; }
+        public partial string PRODButtonText { get; set; }
 
         [Reactive]
-        public bool IsQAButtonEnabled { get; set; }
+        public partial bool IsQAButtonEnabled { get; set; }
 
         [Reactive]
-        public bool IsUATButtonEnabled { get; set; }
+        public partial bool IsUATButtonEnabled { get; set; }
 
         [Reactive]
-        public bool IsPRODButtonEnabled { get; set; }
+        public partial bool IsPRODButtonEnabled { get; set; }
 
         [Reactive]
-        public bool ShowEnvironmentBadge { get; set; }
+        public partial bool ShowEnvironmentBadge { get; set; }
 
         [Reactive]
-        public bool ShowIncompatibilityPopup { get; set; }
+        public partial bool ShowIncompatibilityPopup { get; set; }
 
         [Reactive]
-        public string IncompatibilityMessage { get; set; }
+        public partial string IncompatibilityMessage { get; set; }
 
         private readonly CommandService _commandService;
         private readonly LaunchService _launchService;

@@ -20,7 +20,11 @@ public partial class MainWindow : Window
 
     public MainWindow()
     {
+        AddConverterResources();
         InitializeComponent();
+        var steps = this.FindControl<ItemsControl>("StepsItemsControl")!;
+        steps.ItemsPanel = CreateStepItemsPanel();
+        steps.ItemTemplate = CreateStepTemplate();
         Loaded += (s, e) =>
         {
             _logListBox = this.FindControl<ListBox>("LogListBox");

@@ -18,7 +18,7 @@ public class OciRegistryService
         string? passwordOrToken = null,
         CancellationToken cancellationToken = default)
     {
-        return await TracingUtility.TraceOperationAsync(
+        return await TracingUtility.TraceOperationAsync<IReadOnlyList<string>>(
             "OciRegistryService.ListImageTags",
             async activity =>
             {

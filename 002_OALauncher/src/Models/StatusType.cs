@@ -1,0 +1,8 @@
+namespace OA_Launcher.Models;
+
+public enum StatusType
+{
+    Stopped,
+    Running,
+    Error
+}

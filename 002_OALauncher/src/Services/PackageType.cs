@@ -1,0 +1,8 @@
+namespace OA_Launcher.Services;
+
+public enum PackageType
+{
+    Binary,
+    TarArchive,
+    ZipArchive
+}
