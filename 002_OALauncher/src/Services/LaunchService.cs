@@ -441,9 +441,13 @@ namespace OA_Launcher.Services
                 LogInfo($"Downloading service-appstore {release.Version}");
                 if (await LoadImageAsync(release) == null) return false;
 
+                // The old container goes first, so that the monitor cannot read its version back
+                // into the config while the new one starts.
+                var wasRunning = await IsContainerRunningAsync();
+                if (wasRunning) await _commandService.RunDockerCommandAsync($"rm -f {ContainerName}");
                 _config.AppstoreVersion = release.Version;
                 if (!await SaveConfigAsync(_config)) return false;
-                return !await IsContainerRunningAsync() || await StartAppstoreServiceAsync();
+                return !wasRunning || await StartAppstoreServiceAsync();
             });
         }
 

@@ -513,13 +513,10 @@ namespace OA_Launcher.ViewModels
                                 });
                                 
                                 // Also update the individual version properties
-                                if (dependency == "SQLite")
-                                {
-                                    // These two properties are set from the monitor's thread, not
-                                    // through SetUIProperty.
-                                    DatabaseCurrentVersion = version;
-                                }
-                                else if (dependency == "service-appstore")
+                                // SQLite reports the sqlite3 tool's version, not the database's,
+                                // so only service-appstore's is shown. It is set from the
+                                // monitor's thread, not through SetUIProperty.
+                                if (dependency == "service-appstore")
                                 {
                                     ServiceAppstoreCurrentVersion = version;
                                 }

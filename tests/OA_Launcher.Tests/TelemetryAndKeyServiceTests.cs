@@ -1,0 +1,92 @@
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using OA_Launcher.Services;
+
+namespace OA_Launcher.Tests;
+
+[Collection("stand-ins")]
+public class TelemetryTests
+{
+    // J13: with the bundled telemetry.json a traced operation reaches the console exporter.
+    [Fact]
+    public async Task TracedOperationIsExportedToTheConsole()
+    {
+        var console = new StringWriter();
+        var previous = Console.Out;
+        Console.SetOut(console);
+        try
+        {
+            using (var telemetry = new TelemetryService())
+            {
+                TracingUtility.Initialize(telemetry);
+                await TracingUtility.TraceOperationAsync("Tests.TracedOperation", activity =>
+                {
+                    activity?.SetTag("test.tag", "value");
+                    return Task.CompletedTask;
+                });
+            }
+        }
+        finally
+        {
+            Console.SetOut(previous);
+        }
+        Assert.Matches(new Regex(@"Activity\.DisplayName:\s+Tests\.TracedOperation"), console.ToString());
+        Assert.Contains("test.tag: value", console.ToString());
+    }
+}
+
+[Collection("stand-ins")]
+public class KeyServiceTests
+{
+    private static async Task<(WebSocketService, ClientWebSocket)> ConnectAsync()
+    {
+        var port = StandIns.FreePort();
+        var service = new WebSocketService(port);
+        _ = service.StartAsync();
+        var socket = new ClientWebSocket();
+        await socket.ConnectAsync(new Uri($"ws://localhost:{port}/"), default);
+        return (service, socket);
+    }
+
+    private static async Task<string> SendAsync(ClientWebSocket socket, string message)
+    {
+        await socket.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, default);
+        var buffer = new byte[4096];
+        var received = await socket.ReceiveAsync(buffer, default);
+        return Encoding.UTF8.GetString(buffer, 0, received.Count);
+    }
+
+    // J12: a saved key is read back through the keychain; a missing one gets the error reply.
+    [Fact]
+    public async Task SavedKeyIsReadBackAndMissingKeyIsAnError()
+    {
+        StandIns.UseHome();
+        var (service, socket) = await ConnectAsync();
+        using (service)
+        using (socket)
+        {
+            Assert.Contains("\"success\":true", await SendAsync(socket, "save_key {\"keyName\":\"device\",\"keyValue\":\"k-123\"}"));
+            var stored = await SendAsync(socket, "get_key device");
+            Assert.Equal("k-123", JsonSerializer.Deserialize<string>(Convert.FromBase64String(stored)));
+            Assert.Contains("Failed to retrieve key from Keychain", await SendAsync(socket, "get_key unknown"));
+            Assert.Contains("Failed to save key to Keychain", await SendAsync(socket, "save_key {\"keyName\":\"device\",\"keyValue\":\"other\"}"));
+        }
+    }
+
+    [Fact]
+    public async Task MalformedRequestsGetTheirErrorReplies()
+    {
+        StandIns.UseHome();
+        var (service, socket) = await ConnectAsync();
+        using (service)
+        using (socket)
+        {
+            Assert.Contains("Key name is required", await SendAsync(socket, "get_key"));
+            Assert.Contains("Key name is required", await SendAsync(socket, "save_key {\"keyName\":\"\",\"keyValue\":\"x\"}"));
+            Assert.Contains("Invalid JSON in save_key request", await SendAsync(socket, "save_key {not json"));
+            Assert.Contains("Unknown command", await SendAsync(socket, "delete_key device"));
+        }
+    }
+}
