@@ -10,12 +10,13 @@ under $OA_STUB_STATE:
               image's entrypoint as the container, `stop`/`rm -f` end it
   open        an .app bundle starts Contents/MacOS/<CFBundleExecutable>; any other path is
               noted in opened.log (stands in for Finder)
-  security    generic passwords in keychain.json
+  security    generic passwords in keychain.json; `-i` reads its commands from standard input
   xattr       succeeds for existing paths (there are no quarantine attributes here)
 """
 import json
 import os
 import re
+import shlex
 import signal
 import subprocess
 import sys
@@ -219,7 +220,13 @@ def docker(args):
         missing = [a for a in rest if not a.startswith("-") and a not in containers]
         if missing:
             fail(f"Error: No such object: {missing[0]}")
-        print(json.dumps([{"Name": "/" + a, "State": {"Running": alive(containers[a]["pid"])}} for a in rest if a in containers]))
+        if any(r.startswith("--format=") and ".Config.Labels" in r for r in rest):  # the image's version label
+            images = load("images.json", {})
+            for image in (images[containers[a]["image"]] for a in rest if a in containers):
+                config = json.load(open(os.path.join(image["folder"], image["config"])))["config"]
+                print(config.get("Labels", {}).get("version", "<no value>"))
+        else:
+            print(json.dumps([{"Name": "/" + a, "State": {"Running": alive(containers[a]["pid"])}} for a in rest if a in containers]))
     else:
         fail(f"docker: '{command}' is not a docker command.")
 
@@ -241,6 +248,11 @@ def open_path(args):
 
 
 def security(args):
+    if args == ["-i"]:  # interactive mode: one command a line on standard input
+        for line in sys.stdin:
+            if line.strip():
+                security(shlex.split(line))
+        return
     command, rest = args[0], args[1:]
     opts = dict(zip(rest, rest[1:]))
     service, account = opts.get("-s"), opts.get("-a")

@@ -130,7 +130,7 @@ public class AppConfig
         if (string.IsNullOrEmpty(DatabaseReleaseUrl) || string.IsNullOrEmpty(Environment))
         {
             // Fallback to using the main release URL pattern but with Database repository
-            return GetParsedReleaseUrl()?.Replace("Apps/Godot-", "Apps/Database-");
+            return GetParsedReleaseUrl()?.Replace("Apps/Unity-", "Apps/Database-");
         }
 
         return DatabaseReleaseUrl.Replace("{env}", Environment);
@@ -145,7 +145,7 @@ public class AppConfig
         if (string.IsNullOrEmpty(AppstoreReleaseUrl) || string.IsNullOrEmpty(Environment))
         {
             // Fallback to using the main release URL pattern but with Appstore repository
-            return GetParsedReleaseUrl()?.Replace("Apps/Godot-", "Apps/Appstore-");
+            return GetParsedReleaseUrl()?.Replace("Apps/Unity-", "Apps/Appstore-");
         }
 
         return AppstoreReleaseUrl.Replace("{env}", Environment);

@@ -185,16 +185,16 @@ namespace OA_Launcher
             {
                 Console.WriteLine($"LauncherUpdateManager: Update check completed event received. UpdateInstalled={e.UpdateInstalled}");
                 
-                // Close and dispose the update window first
+                // Signal that the check is complete with the result from the event, before the
+                // window's Closed handler can set false
+                Console.WriteLine($"LauncherUpdateManager: Setting completion result to {e.UpdateInstalled}");
+                // e.UpdateInstalled becomes the return value of CheckForUpdatesAsync.
+                _updateCheckCompletionSource.TrySetResult(e.UpdateInstalled);
+                
+                // Then close and dispose the update window
                 Console.WriteLine("LauncherUpdateManager: Closing update window");
                 _updateWindow?.Close();
                 _updateWindow = null;
-                
-                // Signal that the check is complete with the result from the event
-                Console.WriteLine($"LauncherUpdateManager: Setting completion result to {e.UpdateInstalled}");
-                // e.UpdateInstalled becomes the return value of CheckForUpdatesAsync unless a
-                // result was set earlier.
-                _updateCheckCompletionSource.TrySetResult(e.UpdateInstalled);
             }
             catch (Exception ex)
             {

@@ -42,6 +42,21 @@ public class LaunchSequenceTests
         Assert.NotEmpty(StandIns.Run("pgrep", "-f", Path.Combine(home, "appstore", "QA", "PELDETEC-App.app")));
     }
 
+    // J5's tools: with lima already on the machine, the others are installed and all verified.
+    [Fact]
+    public async Task InstallingAllPackagesKeepsOneAlreadyInstalled()
+    {
+        var home = StandIns.UseHome(toolsInstalled: false);
+        var lima = Directory.CreateDirectory(Path.Combine(home, "lima-bin")).FullName;
+        File.CreateSymbolicLink(Path.Combine(lima, "limactl"), Path.Combine(StandIns.Repo, "stubs", "bin", "limactl"));
+        var setup = Path.Combine(home, "Library", "PELDETEC");
+        Environment.SetEnvironmentVariable("PATH", $"{setup}:{lima}:{Environment.GetEnvironmentVariable("PATH")}");
+
+        Assert.True(await new ForgejoPackageManager(new CommandService()).InstallAllPackagesAsync());
+        Assert.True(File.Exists(Path.Combine(setup, "colima")));
+        Assert.False(File.Exists(Path.Combine(setup, "limactl")));
+    }
+
     [Fact]
     public async Task UnreachableDatabaseReleaseFailsItsStep()
     {

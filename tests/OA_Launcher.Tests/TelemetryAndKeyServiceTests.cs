@@ -45,9 +45,15 @@ public class KeyServiceTests
         var port = StandIns.FreePort();
         var service = new WebSocketService(port);
         _ = service.StartAsync();
+        return (service, await ConnectAsync(port));
+    }
+
+    private static async Task<ClientWebSocket> ConnectAsync(int port, string? origin = null)
+    {
         var socket = new ClientWebSocket();
+        if (origin != null) socket.Options.SetRequestHeader("Origin", origin);
         await socket.ConnectAsync(new Uri($"ws://localhost:{port}/"), default);
-        return (service, socket);
+        return socket;
     }
 
     private static async Task<string> SendAsync(ClientWebSocket socket, string message)
@@ -58,7 +64,8 @@ public class KeyServiceTests
         return Encoding.UTF8.GetString(buffer, 0, received.Count);
     }
 
-    // J12: a saved key is read back through the keychain; a missing one gets the error reply.
+    // J12: a saved key is read back through the keychain and saved again over; a missing one gets
+    // the error reply.
     [Fact]
     public async Task SavedKeyIsReadBackAndMissingKeyIsAnError()
     {
@@ -71,8 +78,23 @@ public class KeyServiceTests
             var stored = await SendAsync(socket, "get_key device");
             Assert.Equal("k-123", JsonSerializer.Deserialize<string>(Convert.FromBase64String(stored)));
             Assert.Contains("Failed to retrieve key from Keychain", await SendAsync(socket, "get_key unknown"));
-            Assert.Contains("Failed to save key to Keychain", await SendAsync(socket, "save_key {\"keyName\":\"device\",\"keyValue\":\"other\"}"));
+            Assert.Contains("\"success\":true", await SendAsync(socket, "save_key {\"keyName\":\"device\",\"keyValue\":\"other\"}"));
+            Assert.Equal("other", JsonSerializer.Deserialize<string>(Convert.FromBase64String(await SendAsync(socket, "get_key device"))));
         }
+    }
+
+    // A second client is served while the first stays connected; a web page's socket is refused.
+    [Fact]
+    public async Task SecondClientIsServedAndWebPagesAreRefused()
+    {
+        StandIns.UseHome();
+        var port = StandIns.FreePort();
+        using var service = new WebSocketService(port);
+        _ = service.StartAsync();
+        using var first = await ConnectAsync(port);
+        using var second = await ConnectAsync(port);
+        Assert.Contains("Key name is required", await SendAsync(second, "get_key"));
+        await Assert.ThrowsAsync<WebSocketException>(() => ConnectAsync(port, "http://page.example"));
     }
 
     [Fact]

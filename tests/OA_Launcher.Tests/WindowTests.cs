@@ -69,6 +69,9 @@ public class MainWindowTests
         viewModel.ToggleLogsCommand.Execute().Subscribe();
         var logs = window.FindControl<ListBox>("LogListBox")!;
         WaitOnUiThread(() => viewModel.ShowLogs && logs.IsEffectivelyVisible && logs.ItemCount > 0);
+        var scroll = logs.GetVisualDescendants().OfType<ScrollViewer>().First();
+        for (int line = 0; line < 60; line++) viewModel.LogMessages.Add($"line {line}");
+        WaitOnUiThread(() => scroll.Extent.Height > scroll.Viewport.Height && scroll.Offset.Y + scroll.Viewport.Height >= scroll.Extent.Height - 1, 10);
         viewModel.OpenLogsCommand.Execute().Subscribe();
         var opened = Path.Combine(Environment.GetEnvironmentVariable("OA_STUB_STATE")!, "opened.log");
         WaitOnUiThread(() => File.Exists(opened));
@@ -77,7 +80,7 @@ public class MainWindowTests
     }
 
     // J10: ten clicks open the environments; the current one just closes them; another one is
-    // confirmed and its launcher downloaded (installing is macOS-only).
+    // confirmed and its launcher downloaded (installing is macOS-only, so the environment stays).
     [AvaloniaFact]
     public void EnvironmentSwitchDownloadsThatEnvironmentsLauncher()
     {
@@ -97,7 +100,8 @@ public class MainWindowTests
         WaitOnUiThread(() => viewModel.EnvironmentSwitchSizeInfo.StartsWith("Installation failed"));
         Assert.Equal("v1.1.0", viewModel.EnvironmentSwitchVersion);
         Assert.Equal(100, viewModel.EnvironmentSwitchProgress);
-        Assert.Equal("UAT", viewModel.OAEnvironment);
+        Assert.Equal("QA", viewModel.OAEnvironment);
+        Assert.Equal("QA (Current)", viewModel.QAButtonText);
         Close(window, viewModel);
     }
 
@@ -146,5 +150,24 @@ public class LauncherUpdateWindowTests
         skip.Command!.Execute(null);
         WaitOnUiThread(() => check.IsCompleted);
         Assert.False(check.Result);
+    }
+
+    // J2: when the view model reports an installed update (macOS only), the check ends with true
+    // although closing the window ends it with false.
+    [AvaloniaFact]
+    public void InstalledUpdateEndsTheCheckWithTrue()
+    {
+        UseHome();
+        var manager = new LauncherUpdateManager(null!);
+        var check = manager.CheckForUpdatesAsync();
+        var field = typeof(LauncherUpdateManager).GetField("_updateWindow", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        WaitOnUiThread(() => field.GetValue(manager) is Window);
+        var viewModel = (LauncherUpdateViewModel)((Control)((Window)field.GetValue(manager)!).Content!).DataContext!;
+        var installed = typeof(LauncherUpdateViewModel).GetField("_onUpdateInstalled", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+        ((Action)installed.GetValue(viewModel)!)();
+        WaitOnUiThread(() => check.IsCompleted);
+        Assert.True(check.Result);
+        Assert.Null(field.GetValue(manager));
     }
 }

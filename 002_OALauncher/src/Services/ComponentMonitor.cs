@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using OA_Launcher.Models;
@@ -12,19 +13,20 @@ public class ComponentMonitor : IDisposable
     private readonly CommandService _commandService;
     private readonly LaunchService _launchService;
     /// <summary>
-    /// All dictionaries are keyed by component name. They are read and written from timer callbacks
-    /// on thread-pool threads without any locking.
+    /// All dictionaries are keyed by component name. Those that timer callbacks on thread-pool
+    /// threads read and write are concurrent ones.
     /// </summary>
     private readonly Dictionary<string, Timer> _monitors = new();
-    private readonly Dictionary<string, Subject<StatusType>> _statusSubjects = new();
-    private readonly Dictionary<string, Subject<string>> _versionSubjects = new();
+    private readonly ConcurrentDictionary<string, Subject<StatusType>> _statusSubjects = new();
+    private readonly ConcurrentDictionary<string, Subject<string>> _versionSubjects = new();
     /// <summary>
     /// This holds the app's status from the previous poll. Shutdown handling runs only on a
     /// Running-to-Stopped edge, so it starts as Stopped to keep the first poll from ever firing it.
     /// </summary>
     private StatusType _previousOAAppStatus = StatusType.Stopped;
-    private readonly Dictionary<string, StatusType> _componentStatuses = new();
-    private readonly Dictionary<string, string> _componentVersions = new();
+    private readonly ConcurrentDictionary<string, StatusType> _componentStatuses = new();
+    private readonly ConcurrentDictionary<string, string> _componentVersions = new();
+    private volatile bool _disposed;
 
     public ComponentMonitor(CommandService commandService, LaunchService launchService)
     {
@@ -435,10 +437,10 @@ public class ComponentMonitor : IDisposable
     private string ParseColimaVersion(string output)
     {
         // Example output: "colima version 0.5.1"
-        var parts = output.Split(' ');
+        var parts = output.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
         // For "colima version v0.5.1", index 2 gives "v0.5.1", and removing the leading 'v' leaves
-        // "0.5.1". Output that has more lines keeps the newline and any following text in the
-        // third token.
+        // "0.5.1". The split is on any white space, so the lines that follow are tokens of their
+        // own.
         if (parts.Length > 2)
         {
             return parts[2].TrimStart('v');
@@ -457,7 +459,7 @@ public class ComponentMonitor : IDisposable
         // The status is recorded even when no subject exists, because GetCurrentStatus reads it
         // later to detect transitions.
         _componentStatuses[componentName] = status;
-        if (_statusSubjects.TryGetValue(componentName, out var subject))
+        if (!_disposed && _statusSubjects.TryGetValue(componentName, out var subject))
         {
             subject.OnNext(status);
         }
@@ -471,7 +473,7 @@ public class ComponentMonitor : IDisposable
     private void UpdateVersion(string componentName, string version)
     {
         _componentVersions[componentName] = version;
-        if (_versionSubjects.TryGetValue(componentName, out var subject))
+        if (!_disposed && _versionSubjects.TryGetValue(componentName, out var subject))
         {
             subject.OnNext(version);
         }
@@ -492,6 +494,8 @@ public class ComponentMonitor : IDisposable
     /// </summary>
     public void Dispose()
     {
+        // Callbacks that are still running see this and publish no more.
+        _disposed = true;
         foreach (var timer in _monitors.Values)
         {
             timer.Dispose();
@@ -501,9 +505,7 @@ public class ComponentMonitor : IDisposable
         
         foreach (var subject in _statusSubjects.Values)
         {
-            // Subscribers get OnCompleted before disposal, so their streams end normally. A timer
-            // callback that is still running and publishes afterwards would hit a disposed
-            // subject.
+            // Subscribers get OnCompleted before disposal, so their streams end normally.
             subject.OnCompleted();
             subject.Dispose();
         }
@@ -600,11 +602,10 @@ public class ComponentMonitor : IDisposable
                     
                     // Fallback to checking Docker labels - try multiple approaches
                     _launchService.LogInfo("Falling back to Docker labels for version");
-                    // The "2>/dev/null || echo" part is shell syntax, but the command runs without
-                    // a shell, so docker receives these as extra arguments. Failure is effectively
-                    // detected by empty output or an output of "Unknown".
-                    var labelsResult = await _commandService.RunCommandAsync("docker", "inspect service-appstore --format='{{index .Config.Labels \"version\"}}' 2>/dev/null || echo 'Unknown'");
-                    var labelVersion = labelsResult.Output.Trim();
+                    // The command runs without a shell, so the format is one quoted argument.
+                    // Failure is detected by empty output or an output of "Unknown".
+                    var labelsResult = await _commandService.RunCommandAsync("docker", "inspect service-appstore \"--format={{index .Config.Labels \\\"version\\\"}}\"");
+                    var labelVersion = labelsResult.Success ? labelsResult.Output.Trim() : "Unknown";
                     _launchService.LogInfo($"Version from Docker label: {labelVersion}");
                     
                     // If we got a valid version from labels, use it

@@ -124,7 +124,7 @@ namespace OA_Launcher.Services
                     
                     OnLogMessage($"📦 Installing {package.Name}... {percentage}%");
                     
-                    if (await InstallPackageAsync(package) == null)
+                    if ((await InstallPackageAsync(package))?.Success != true)
                     {
                         OnLogMessage($"❌ Failed to install {package.Name}");
                         return false;
@@ -176,7 +176,7 @@ namespace OA_Launcher.Services
                 if (await IsPackageInstalledAsync(package))
                 {
                     OnLogMessage($"ℹ️ {package.Name} is already installed");
-                    return null;
+                    return new CommandResult { Success = true };
                 }
 
                 // Download the package
@@ -366,7 +366,7 @@ namespace OA_Launcher.Services
                 Directory.Delete(extractPath, true);
                 File.Delete(downloadPath);
                 
-                return new CommandResult();
+                return new CommandResult { Success = true };
             }
             catch (Exception ex)
             {

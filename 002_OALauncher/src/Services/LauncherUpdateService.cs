@@ -251,10 +251,11 @@ namespace OA_Launcher.Services
                 try
                 {
                     Console.WriteLine($"LauncherUpdateService: Sending HTTP request to {releaseUrl}");
-                    var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+                    using var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+                    using var request = new HttpRequestMessage(HttpMethod.Get, releaseUrl);
                     
                     response = await _httpClient.SendAsync(
-                        new HttpRequestMessage(HttpMethod.Get, releaseUrl), 
+                        request, 
                         cancellationTokenSource.Token);
                     
                     Console.WriteLine($"LauncherUpdateService: Response received with status: {response.StatusCode} ({(int)response.StatusCode})");
@@ -264,6 +265,7 @@ namespace OA_Launcher.Services
                         var errorContent = await response.Content.ReadAsStringAsync();
                         Console.WriteLine($"LauncherUpdateService: HTTP request failed with status {response.StatusCode}");
                         Console.WriteLine($"LauncherUpdateService: Error response content: {errorContent}");
+                        response.Dispose();
                         return (false, null);
                     }
                 }
@@ -280,6 +282,7 @@ namespace OA_Launcher.Services
                 {
                     // Read the response content
                     var content = await response.Content.ReadAsStringAsync();
+                    response.Dispose();
                     Console.WriteLine($"LauncherUpdateService: Got response of length {content.Length}");
                     
                     // Validate JSON before parsing
@@ -298,7 +301,8 @@ namespace OA_Launcher.Services
                 }
                 
                 // Extract release info
-                var root = jsonDoc.RootElement;
+                var root = jsonDoc.RootElement.Clone();
+                jsonDoc.Dispose();
                 
                 // Get version from tag_name
                 string latestVersion = "v0.0.0";
@@ -422,8 +426,10 @@ namespace OA_Launcher.Services
         {
             try
             {
-                _downloadCancellationTokenSource = new CancellationTokenSource();
-                var token = cancellationToken ?? _downloadCancellationTokenSource.Token;
+                _downloadCancellationTokenSource = cancellationToken.HasValue
+                    ? CancellationTokenSource.CreateLinkedTokenSource(cancellationToken.Value)
+                    : new CancellationTokenSource();
+                var token = _downloadCancellationTokenSource.Token;
                 
                 string downloadPath = Path.Combine(_appDataDir, version.AssetName);
                 Console.WriteLine($"LauncherUpdateService: Downloading to {downloadPath}");
@@ -561,11 +567,8 @@ fi
 # Mount DMG
 echo ""Mounting DMG file: {dmgPathForScript}""
 if ! hdiutil attach ""{dmgPathForScript}"" -mountpoint ""{mountPoint}""; then
-  echo ""Failed to mount DMG. Retrying with -noverify flag""
-  if ! hdiutil attach ""{dmgPathForScript}"" -mountpoint ""{mountPoint}"" -noverify; then
-    echo ""Failed to mount DMG even with -noverify flag""
-    exit 1
-  fi
+  echo ""Failed to mount DMG: its checksum did not verify""
+  exit 1
 fi
 
 # Find app in DMG
@@ -577,6 +580,13 @@ if [ -z ""$APP_PATH"" ]; then
   exit 1
 fi
 echo ""Found app at $APP_PATH""
+
+# Install only an app whose code signature verifies
+if ! codesign --verify --deep --strict ""$APP_PATH""; then
+  echo ""The app in the DMG failed code signature verification""
+  hdiutil detach ""{mountPoint}"" -force || true
+  exit 1
+fi
 
 # Remove existing app if present
 echo ""Removing existing app if present""

@@ -40,9 +40,10 @@ namespace OA_Launcher.Services
                 {
                     var context = await _httpListener.GetContextAsync();
                     
-                    if (context.Request.IsWebSocketRequest)
+                    // A web page's socket carries its Origin; the local app's client sends none.
+                    if (context.Request.IsWebSocketRequest && string.IsNullOrEmpty(context.Request.Headers["Origin"]))
                     {
-                        await ProcessWebSocketRequest(context);
+                        _ = ProcessWebSocketRequest(context);
                     }
                     else
                     {
@@ -66,7 +67,7 @@ namespace OA_Launcher.Services
             try
             {
                 var wsContext = await context.AcceptWebSocketAsync(null);
-                var webSocket = wsContext.WebSocket;
+                using var webSocket = wsContext.WebSocket;
                 Console.WriteLine("WebSocket connection established");
 
                 await HandleWebSocketConnection(webSocket);
@@ -248,16 +249,25 @@ namespace OA_Launcher.Services
                     return JsonSerializer.Serialize(new { error = "Key name is required" });
                 }
 
+                // The command below is one line of security's interactive mode
+                if (keyName.Contains('\n') || keyName.Contains('\r'))
+                {
+                    return JsonSerializer.Serialize(new { error = "Invalid key name" });
+                }
+
                 // Wrap key in quotes and base64 encode it
                 var jsonKey = JsonSerializer.Serialize(keyValue);
                 var wrappedKeyBytes = Encoding.UTF8.GetBytes(jsonKey);
                 var encodedKeyValue = Convert.ToBase64String(wrappedKeyBytes);
 
-                // Implementation to save the key to keychain
+                // Implementation to save the key to keychain: the command goes to security's
+                // interactive mode on standard input, so the value is not on a command line.
+                // -U updates an item that already exists.
                 var startInfo = new System.Diagnostics.ProcessStartInfo
                 {
                     FileName = "security",
-                    ArgumentList = { "add-generic-password", "-s", keyName, "-a", "PELDETEC-App", "-w", encodedKeyValue },
+                    ArgumentList = { "-i" },
+                    RedirectStandardInput = true,
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
                     UseShellExecute = false,
@@ -266,6 +276,9 @@ namespace OA_Launcher.Services
 
                 using var process = new System.Diagnostics.Process { StartInfo = startInfo };
                 process.Start();
+                var quotedKeyName = "\"" + keyName.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+                await process.StandardInput.WriteLineAsync($"add-generic-password -U -s {quotedKeyName} -a PELDETEC-App -w {encodedKeyValue}");
+                process.StandardInput.Close();
                 string error = await process.StandardError.ReadToEndAsync();
                 await process.WaitForExitAsync();
 

@@ -142,6 +142,7 @@ public class WindowsUpdateService : ILauncherUpdateService
             return (false, "No download URL", (string?)null);
         }
 
+        _downloadCancellationTokenSource?.Dispose();
         _downloadCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
         var tempZip = Path.Combine(Path.GetTempPath(), $"PELDETEC-Launcher-{version.Version}.zip");
@@ -243,14 +244,11 @@ public class WindowsUpdateService : ILauncherUpdateService
             });
 
             // 2. Patch the staged config.json so the post-swap app boots knowing
-            //    its current version. Best-effort.
+            //    its current version. Best-effort. The user's configs get the new
+            //    version only once the helper has started (step 4).
             if (!string.IsNullOrEmpty(versionFromGit))
             {
                 await PatchStagedBundledConfigAsync(stagingDir, versionFromGit, environment);
-
-                _config.LauncherVersion = versionFromGit;
-                await SaveConfigAsync(_config);
-                await UpdateVersionInMainConfigsAsync(versionFromGit, environment);
             }
 
             // 3. Write the swap helper. Lives inside the staging dir so we
@@ -301,6 +299,13 @@ public class WindowsUpdateService : ILauncherUpdateService
             {
                 ["helper_pid"] = helper.Id
             });
+
+            if (!string.IsNullOrEmpty(versionFromGit))
+            {
+                _config.LauncherVersion = versionFromGit;
+                await SaveConfigAsync(_config);
+                await UpdateVersionInMainConfigsAsync(versionFromGit, environment);
+            }
 
             // 5. Exit so the helper can take over the install dir.
             Environment.Exit(0);
@@ -370,6 +375,8 @@ public class WindowsUpdateService : ILauncherUpdateService
     {
         var sb = new StringBuilder();
         sb.AppendLine("@echo off");
+        // The script is written as UTF-8; cmd reads the lines after this one in that code page.
+        sb.AppendLine("chcp 65001 >nul");
         sb.AppendLine("setlocal");
         sb.AppendLine($"set \"PARENT_PID={parentPid}\"");
         sb.AppendLine($"set \"STAGING={stagingDir}\"");

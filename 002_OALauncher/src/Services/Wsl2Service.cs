@@ -95,12 +95,14 @@ public class Wsl2Service
             });
             // If no process could be started, the pinned distro is used.
             if (process == null) return PinnedDistro;
-            var output = process.StandardOutput.ReadToEnd();
+            // Read in the background, so the 5 s limit applies while the listing hangs.
+            var outputTask = process.StandardOutput.ReadToEndAsync();
             if (!process.WaitForExit(5_000))
             {
                 try { process.Kill(); } catch { }
                 return PinnedDistro;
             }
+            var output = outputTask.Result;
             // NUL characters are stripped in case the output still arrives as UTF-16. Ubuntu is
             // chosen only when it is listed with VERSION 2; a WSL1 Ubuntu, a non-zero exit or any
             // failure leaves the pinned distro.
@@ -531,7 +533,7 @@ public class Wsl2Service
             activity?.SetTag("wsl.command", $"wsl --install -d {ActiveDistro} --no-launch");
             Core.TracingUtility.AddEvent("wsl.install.started");
 
-            System.Diagnostics.Process? process;
+            System.Diagnostics.Process? process = null;
             try
             {
                 // The explicit distro name pins the launcher to its dedicated distro.
@@ -601,6 +603,10 @@ public class Wsl2Service
                     ["exception.type"] = ex.GetType().Name
                 });
                 return false;
+            }
+            finally
+            {
+                process?.Dispose();
             }
         });
     }
@@ -866,7 +872,7 @@ public class Wsl2Service
                 });
                 return false;
             }
-            var result = await WaitForDockerDaemonReadyAsync(ct);
+            var result = await WaitForDockerDaemonReadyAsync(ct, distro);
             if (result)
             {
                 Core.TracingUtility.AddEvent("docker.recovery.completed");
@@ -899,11 +905,12 @@ public class Wsl2Service
 
             try
             {
-                // `;` makes autoremove run even when remove fails, for example because none of the
-                // packages are installed. Stderr is discarded and the exit code is not read.
+                // Each package is removed on its own, so a name that the package sources do not
+                // know fails alone. `;` makes autoremove run even when a remove fails. Stderr is
+                // discarded and the exit code is not read.
                 await Cli.Wrap("wsl")
                     .WithArguments(["-d", opDistro, "-u", "root", "--",
-                        "bash", "-c", "DEBIAN_FRONTEND=noninteractive apt-get remove -y docker.io docker-ce docker-ce-cli containerd.io 2>/dev/null; apt-get autoremove -y 2>/dev/null"])
+                        "bash", "-c", "export DEBIAN_FRONTEND=noninteractive; for p in docker.io docker-ce docker-ce-cli containerd.io; do apt-get remove -y $p 2>/dev/null; done; apt-get autoremove -y 2>/dev/null"])
                     .WithValidation(CommandResultValidation.None)
                     .ExecuteBufferedAsync(ct);
             }
@@ -926,7 +933,7 @@ public class Wsl2Service
                 activity?.SetStatus(System.Diagnostics.ActivityStatusCode.Error, LastError);
                 return false;
             }
-            var result = await WaitForDockerDaemonReadyAsync(ct);
+            var result = await WaitForDockerDaemonReadyAsync(ct, distro);
             if (result)
             {
                 Core.TracingUtility.AddEvent("docker.reinstall.completed");
@@ -990,7 +997,7 @@ public class Wsl2Service
                 activity?.SetStatus(System.Diagnostics.ActivityStatusCode.Error, LastError);
                 return false;
             }
-            var result = await WaitForDockerDaemonReadyAsync(ct);
+            var result = await WaitForDockerDaemonReadyAsync(ct, opDistro);
             if (result)
             {
                 Core.TracingUtility.AddEvent("wsl.distro_reset.completed");
@@ -1009,22 +1016,23 @@ public class Wsl2Service
     /// Polls the distro until Docker is actually responsive (`docker info`).
     /// `service docker start` can return before the daemon is accepting API calls.
     /// </summary>
-    private async Task<bool> WaitForDockerDaemonReadyAsync(CancellationToken ct)
+    private async Task<bool> WaitForDockerDaemonReadyAsync(CancellationToken ct, string? distro = null)
     {
+        distro ??= ActiveDistro;
         // Up to 10 attempts, each with a `docker info` bounded at 10 s and followed by a 2 s
         // pause. The worst case is 10 × (10 + 2) = 120 s.
         return await Core.TracingUtility.TraceOperationAsync("Wsl2Service.WaitForDockerDaemonReady", async activity =>
         {
             // Uses the shorter per-poll info timeout while the daemon may still be booting.
-            activity?.SetTag("wsl.distro", ActiveDistro);
+            activity?.SetTag("wsl.distro", distro);
             Core.TracingUtility.AddEvent("docker.wait_ready.started");
             OnProgress?.Invoke("Waiting for Docker daemon");
             // Up to 10 attempts, 2s apart.
             for (int i = 0; i < 10 && !ct.IsCancellationRequested; i++)
             {
                 activity?.SetTag("docker.wait_attempt", i + 1);
-                // This always probes ActiveDistro, not a distro passed to the caller.
-                if (await IsDockerInstalledInWslAsync(ActiveDistro, ct, TimeoutDockerInfoPoll))
+                // This probes the distro the caller works on (ActiveDistro when none is given).
+                if (await IsDockerInstalledInWslAsync(distro, ct, TimeoutDockerInfoPoll))
                 {
                     LastError = "";
                     activity?.SetTag("docker.daemon_ready", true);
@@ -1151,6 +1159,12 @@ public class Wsl2Service
             // the install path.
             if (!await IsWsl2ReadyAsync(ct))
             {
+                // A check that was cancelled is no reason to install.
+                if (ct.IsCancellationRequested)
+                {
+                    LastError = "Operation cancelled.";
+                    return false;
+                }
                 // Whether the virtualization host service was already present decides
                 // which restart message the user sees.
                 bool vmpActiveBefore = await ProbeVmpFeatureActiveAsync(ct);

@@ -464,7 +464,7 @@ namespace OA_Launcher.ViewModels
                 
                 var downloadedStr = FormatFileSize(progress.downloaded);
                 var totalStr = progress.total > 0 ? FormatFileSize(progress.total) : "Unknown";
-                DownloadedSize = $"{downloadedStr} / {totalStr} ({DownloadProgress:P0})";
+                DownloadedSize = progress.total > 0 ? $"{downloadedStr} / {totalStr} ({DownloadProgress:P0})" : $"{downloadedStr} / {totalStr}";
             });
         }
         

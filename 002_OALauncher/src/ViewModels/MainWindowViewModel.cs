@@ -1115,7 +1115,7 @@ namespace OA_Launcher.ViewModels
             });
             
             // Log the result based on whether we could detect the current version
-            if (currentVersion.StartsWith("Not Running"))
+            if (currentVersion?.StartsWith("Not Running") == true)
             {
                 // Service is not running
                 if (updateAvailable)
@@ -1516,9 +1516,10 @@ namespace OA_Launcher.ViewModels
             if (_serviceShutdownCheckTimer == null)
             {
                 // Fires at once and then every 2000 ms. Creation is guarded by the null check, so
-                // later calls reuse this timer, and StopServiceShutdownCheckTimer only pauses it.
-                // Because nothing here sets the field back to null, the 2 minute watchdog below is
-                // armed only on the first start.
+                // later calls reuse this timer, also once the watchdog below has paused it.
+                // StopServiceShutdownCheckTimer (the app is not running) disposes it and sets the
+                // field back to null, so the next start makes a new timer and arms the watchdog
+                // again.
                 _serviceShutdownCheckTimer = new Timer(async _ => await CheckServiceShutdownStatusAsync(), null, 0, 2000);
                 _launchService.LogInfo("Started service shutdown check timer with 2 second interval");
                 
@@ -1527,7 +1528,7 @@ namespace OA_Launcher.ViewModels
                 {
                     // This watchdog runs once per timer creation. After 120000 ms it clears a
                     // shutdown flag that is still set, then pauses the timer whatever the state,
-                    // so shutdown polling ends 2 minutes after the first start.
+                    // so shutdown polling ends 2 minutes after a start.
                     await Task.Delay(120000); // 2 minutes
                     if (IsServiceShuttingDown)
                     {
@@ -1543,8 +1544,8 @@ namespace OA_Launcher.ViewModels
                         });
                     }
                     
-                    // Stop the timer to prevent further unnecessary API calls
-                    StopServiceShutdownCheckTimer();
+                    // Pause the timer to prevent further unnecessary API calls
+                    _serviceShutdownCheckTimer?.Change(Timeout.Infinite, Timeout.Infinite);
                 });
             }
         }
@@ -1553,10 +1554,11 @@ namespace OA_Launcher.ViewModels
         {
             if (_serviceShutdownCheckTimer != null)
             {
-                // Change(Infinite, Infinite) pauses the timer without disposing it, which lets
-                // StartServiceShutdownCheckTimer's null check keep seeing an existing timer. Only
-                // Dispose releases it.
+                // The timer is released and the field cleared, so StartServiceShutdownCheckTimer
+                // makes a new one when the app runs again.
                 _serviceShutdownCheckTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                _serviceShutdownCheckTimer.Dispose();
+                _serviceShutdownCheckTimer = null;
             }
         }
 
@@ -2038,6 +2040,8 @@ namespace OA_Launcher.ViewModels
             _environmentSwitchCancellationTokenSource?.Dispose();
             _environmentSwitchCancellationTokenSource = new CancellationTokenSource();
             
+            // The current environment comes back unless the new launcher is installed
+            var previousEnvironment = OAEnvironment;
             try
             {
                 // Set the new environment
@@ -2052,7 +2056,7 @@ namespace OA_Launcher.ViewModels
                 EnvironmentSwitchProgress = 0;
                 EnvironmentSwitchSizeInfo = "Checking for updates...";
                 // The pending value is cleared here because OAEnvironment already holds it.
-                // Cancelling afterwards has nothing to restore.
+                // Cancelling afterwards restores previousEnvironment below.
                 PendingEnvironmentSwitch = ""; // Clear pending switch after confirmation
                 var (launcherUpdateAvailable, latestVersion) =await _launcherUpdateService.CheckForUpdatesAsync(OAEnvironment);
               
@@ -2107,6 +2111,10 @@ namespace OA_Launcher.ViewModels
             catch (Exception)
             {
                 EnvironmentSwitchSizeInfo = $"An error occured while downloading the launcher.";
+            }
+            finally
+            {
+                OAEnvironment = previousEnvironment;
             }
         }
 

@@ -94,11 +94,13 @@ public partial class MainWindow : Window
             if (_logScrollViewer != null)
             {
                 // Track if user manually scrolled
-                _logScrollViewer.ScrollChanged += (_, _) =>
+                _logScrollViewer.ScrollChanged += (_, e) =>
                 {
                     // Within one pixel of the end counts as the bottom, so fractional layout
-                    // offsets don't turn auto-scroll off. Any scroll event sets the flag again:
-                    // scrolling up clears it, returning to the bottom restores it.
+                    // offsets don't turn auto-scroll off. Every scroll of the offset sets the flag
+                    // again: scrolling up clears it, returning to the bottom restores it. A
+                    // growing extent alone (a new line) leaves it as it is.
+                    if (e.OffsetDelta.Y == 0) return;
                     var isAtBottom = Math.Abs(_logScrollViewer.Offset.Y + _logScrollViewer.Viewport.Height - _logScrollViewer.Extent.Height) < 1.0;
                     _autoScroll = isAtBottom;
                 };

@@ -47,9 +47,12 @@ namespace OA_Launcher.Services
             var colonIndex = trimmed.IndexOf(':');
             if (colonIndex <= 0) return GetCurrentProgress();
 
-            // Any text before the first colon counts as a layer ID. The first N distinct IDs claim
-            // the N manifest layers in order of appearance, not by digest.
+            // Text before the first colon counts as a layer ID when it is docker's 12-digit short
+            // hex ID; other lines ("Using default tag: latest", "latest: Pulling from …",
+            // "Digest: …", "Status: …") take no slot. The first N distinct IDs claim the N
+            // manifest layers in order of appearance, not by digest.
             var layerId = trimmed[..colonIndex].Trim();
+            if (layerId.Length != 12 || !layerId.All(Uri.IsHexDigit)) return GetCurrentProgress();
             var statusPart = trimmed[(colonIndex + 1)..].Trim();
 
             if (!_layerIdToIndex.TryGetValue(layerId, out var index))
