@@ -52,7 +52,8 @@ public class KeyServiceTests
     {
         var socket = new ClientWebSocket();
         if (origin != null) socket.Options.SetRequestHeader("Origin", origin);
-        await socket.ConnectAsync(new Uri($"ws://localhost:{port}/"), default);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        await socket.ConnectAsync(new Uri($"ws://localhost:{port}/"), timeout.Token);
         return socket;
     }
 

@@ -70,7 +70,12 @@ public class MainWindowTests
         var logs = window.FindControl<ListBox>("LogListBox")!;
         WaitOnUiThread(() => viewModel.ShowLogs && logs.IsEffectivelyVisible && logs.ItemCount > 0);
         var scroll = logs.GetVisualDescendants().OfType<ScrollViewer>().First();
-        for (int line = 0; line < 60; line++) viewModel.LogMessages.Add($"line {line}");
+        for (int line = 0; line < 60; line++)
+        {
+            viewModel.LogMessages.Add($"line {line}");
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(20);
+        }
         WaitOnUiThread(() => scroll.Extent.Height > scroll.Viewport.Height && scroll.Offset.Y + scroll.Viewport.Height >= scroll.Extent.Height - 1, 10);
         viewModel.OpenLogsCommand.Execute().Subscribe();
         var opened = Path.Combine(Environment.GetEnvironmentVariable("OA_STUB_STATE")!, "opened.log");
