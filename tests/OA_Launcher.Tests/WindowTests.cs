@@ -110,6 +110,25 @@ public class MainWindowTests
         Close(window, viewModel);
     }
 
+    // J11's shutdown watch: it pauses while the app is not running and starts again when it runs.
+    [AvaloniaFact]
+    public void ShutdownCheckStartsAgainWhenTheAppRuns()
+    {
+        UseHome();
+        Tool("colima", "start");
+        var launch = new LaunchService(new CommandService());
+        Assert.True(Task.Run(() => launch.DownloadOAAppAsync()).Result);
+        var viewModel = new MainWindowViewModel();
+        var window = Open(viewModel);
+        int Starts() => viewModel.LogMessages.Count(line => line.Contains("Started service shutdown check timer"));
+        WaitOnUiThread(() => Starts() == 1 && viewModel.ServiceStatusMessage == "PELDETEC-App is not running");
+
+        Assert.True(Task.Run(() => launch.LaunchAsync(AppContext.BaseDirectory)).Result);
+        WaitOnUiThread(() => viewModel.IsOAAppRunning);
+        WaitOnUiThread(() => Starts() == 2, 10);
+        Close(window, viewModel);
+    }
+
     // J5's check: an installed app that needs a newer launcher shows the popup and is not launched.
     [AvaloniaFact]
     public void IncompatibleAppShowsThePopupInsteadOfLaunching()
