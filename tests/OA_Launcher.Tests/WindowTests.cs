@@ -85,7 +85,8 @@ public class MainWindowTests
     }
 
     // J10: ten clicks open the environments; the current one just closes them; another one is
-    // confirmed and its launcher downloaded (installing is macOS-only, so the environment stays).
+    // confirmed and its launcher downloaded (installing is macOS-only, so closing the popup keeps
+    // the environment).
     [AvaloniaFact]
     public void EnvironmentSwitchDownloadsThatEnvironmentsLauncher()
     {
@@ -105,6 +106,8 @@ public class MainWindowTests
         WaitOnUiThread(() => viewModel.EnvironmentSwitchSizeInfo.StartsWith("Installation failed"));
         Assert.Equal("v1.1.0", viewModel.EnvironmentSwitchVersion);
         Assert.Equal(100, viewModel.EnvironmentSwitchProgress);
+        viewModel.CancelEnvironmentSwitchDownloadCommand.Execute().Subscribe();
+        WaitOnUiThread(() => !viewModel.ShowEnvironmentSwitchDownload);
         Assert.Equal("QA", viewModel.OAEnvironment);
         Assert.Equal("QA (Current)", viewModel.QAButtonText);
         Close(window, viewModel);
@@ -121,11 +124,13 @@ public class MainWindowTests
         var viewModel = new MainWindowViewModel();
         var window = Open(viewModel);
         int Starts() => viewModel.LogMessages.Count(line => line.Contains("Started service shutdown check timer"));
-        WaitOnUiThread(() => Starts() == 1 && viewModel.ServiceStatusMessage == "PELDETEC-App is not running");
+        WaitOnUiThread(() => Starts() == 1);
+        var poll = DateTime.UtcNow.AddSeconds(11); // the app's next poll pauses the check
+        WaitOnUiThread(() => DateTime.UtcNow > poll && viewModel.ServiceStatusMessage == "PELDETEC-App is not running");
 
         Assert.True(Task.Run(() => launch.LaunchAsync(AppContext.BaseDirectory)).Result);
         WaitOnUiThread(() => viewModel.IsOAAppRunning);
-        WaitOnUiThread(() => Starts() == 2, 10);
+        WaitOnUiThread(() => Starts() == 2, 15);
         Close(window, viewModel);
     }
 

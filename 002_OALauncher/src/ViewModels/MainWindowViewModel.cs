@@ -212,6 +212,9 @@ namespace OA_Launcher.ViewModels
         private readonly ForgejoPackageManager _forgejoPackageManager;
         private Timer? _serviceShutdownCheckTimer;
         private CancellationTokenSource? _environmentSwitchCancellationTokenSource;
+        // The environment before a switch; closing the switch popup brings it back, as only a
+        // successful install (which exits) makes the switch.
+        private string _environmentBeforeSwitch = "";
 
         // Add field for command backing
         private ReactiveCommand<Unit, Unit> _openLogsCommand;
@@ -975,9 +978,10 @@ namespace OA_Launcher.ViewModels
             
             CancelEnvironmentSwitchDownloadCommand = ReactiveCommand.Create(() =>
             {
-                // This only cancels the download token. The popup is closed even if the download
-                // task has not stopped yet.
+                // This cancels the download token and brings the environment back. The popup is
+                // closed even if the download task has not stopped yet.
                 _environmentSwitchCancellationTokenSource?.Cancel();
+                OAEnvironment = _environmentBeforeSwitch;
                 ShowEnvironmentSwitchDownload = false;
                 EnvironmentSwitchProgress = 0;
                 EnvironmentSwitchSizeInfo = "";
@@ -2040,8 +2044,7 @@ namespace OA_Launcher.ViewModels
             _environmentSwitchCancellationTokenSource?.Dispose();
             _environmentSwitchCancellationTokenSource = new CancellationTokenSource();
             
-            // The current environment comes back unless the new launcher is installed
-            var previousEnvironment = OAEnvironment;
+            _environmentBeforeSwitch = OAEnvironment;
             try
             {
                 // Set the new environment
@@ -2056,7 +2059,7 @@ namespace OA_Launcher.ViewModels
                 EnvironmentSwitchProgress = 0;
                 EnvironmentSwitchSizeInfo = "Checking for updates...";
                 // The pending value is cleared here because OAEnvironment already holds it.
-                // Cancelling afterwards restores previousEnvironment below.
+                // Cancelling or closing the popup afterwards restores _environmentBeforeSwitch.
                 PendingEnvironmentSwitch = ""; // Clear pending switch after confirmation
                 var (launcherUpdateAvailable, latestVersion) =await _launcherUpdateService.CheckForUpdatesAsync(OAEnvironment);
               
@@ -2111,10 +2114,6 @@ namespace OA_Launcher.ViewModels
             catch (Exception)
             {
                 EnvironmentSwitchSizeInfo = $"An error occured while downloading the launcher.";
-            }
-            finally
-            {
-                OAEnvironment = previousEnvironment;
             }
         }
 
