@@ -8,7 +8,7 @@ set -euo pipefail
 REPO=$(cd "$(dirname "$0")/.." && pwd)
 ROOT=${OA_STUB_ROOT:-$REPO/.stubs-run}
 PORT=${OA_STUB_PORT:-8765}
-dotnet build "$REPO/002_OALauncher/src" -c Debug -o "$ROOT/launcher" -v quiet -nologo -clp:ErrorsOnly
+dotnet build "$REPO/src/OA_Launcher" -c Debug -o "$ROOT/launcher" -v quiet -nologo -clp:ErrorsOnly
 bash "$REPO/stubs/prepare.sh" "$ROOT" "$PORT"
 trap 'bash "$REPO/stubs/stop.sh" "$ROOT"' EXIT
 export HOME=$ROOT/home OA_STUB_STATE=$ROOT/state OA_PACKAGE_HOST_URL=http://127.0.0.1:$PORT
