@@ -13,9 +13,9 @@ namespace OA_Launcher.Views;
 
 public partial class MainWindow : Window
 {
-    private static void InitializeComponent(MainWindow d)
+    private static void InitializeComponent(MainWindow window)
     {
-        AvaloniaXamlLoader.Load(d);
+        AvaloniaXamlLoader.Load(window);
     }
 
     private void AddConverterResources()
