@@ -27,7 +27,7 @@ namespace OA_Launcher
         /// <summary>
         /// May be null. CheckForUpdatesAsync then shows the update window without an owner.
         /// </summary>
-        private readonly Window _owner;
+        private readonly Window? _owner;
         private Window? _updateWindow;
         private TaskCompletionSource<bool>? _updateCheckCompletionSource;
         private LauncherUpdateViewModel? _viewModel;
@@ -36,7 +36,7 @@ namespace OA_Launcher
         /// Creates a new instance of the LauncherUpdateManager
         /// </summary>
         /// <param name="owner">The window that will own the update window</param>
-        public LauncherUpdateManager(Window owner)
+        public LauncherUpdateManager(Window? owner)
         {
             _owner = owner;
             // There is one completion source per instance. After it completes, a later call that

@@ -1,6 +1,5 @@
 using CliWrap;
 using CliWrap.Buffered;
-using OA_Launcher.Services;
 
 namespace OA_Launcher.Services;
 
@@ -51,7 +50,7 @@ public class CommandService
             // frequent timer-driven polls leave no spans or events. The match is by substring
             // only, so any argument string that merely contains one of the keywords is also run
             // untraced.
-            return await RunDockerCommandSilentAsync(command, arguments, cancellationToken);
+            return await RunCommandSilentAsync(command, arguments, cancellationToken);
         }
 
         // Every other command runs inside a traced operation. Non-zero exit codes and thrown
@@ -207,7 +206,7 @@ public class CommandService
         // Check if this is a status check command
         if (IsStatusCheckCommand(arguments))
         {
-            return await RunDockerCommandSilentAsync("docker", arguments, cancellationToken);
+            return await RunCommandSilentAsync("docker", arguments, cancellationToken);
         }
 
         return await TracingUtility.TraceOperationAsync("CommandService.RunDockerCommand", async (activity) =>
@@ -259,7 +258,7 @@ public class CommandService
     /// <param name="arguments">Arguments to pass to the command</param>
     /// <param name="cancellationToken">Cancellation token to abort execution</param>
     /// <returns>Result of the command execution</returns>
-    public async Task<CommandResult> RunDockerCommandSilentAsync(string command, string arguments, CancellationToken cancellationToken = default)
+    public async Task<CommandResult> RunCommandSilentAsync(string command, string arguments, CancellationToken cancellationToken = default)
     {
         // This runs the same process without tracing and mirrors RunCommandAsync's result mapping:
         // exit code zero means Success, and an exception gives ExitCode -1 with the message in

@@ -324,10 +324,10 @@ namespace OA_Launcher.Services
                     UpdateStep("Check SQLite", StepStatus.Completed);
 
                     UpdateStep("Start Colima", StepStatus.InProgress);
-                    var colimaStarted = await _launchService.StartColimaAsync();
-                    UpdateStep("Start Colima", colimaStarted ? StepStatus.Completed : StepStatus.Failed);
+                    var fastColimaStarted = await _launchService.StartColimaAsync();
+                    UpdateStep("Start Colima", fastColimaStarted ? StepStatus.Completed : StepStatus.Failed);
                     
-                    if (!colimaStarted)
+                    if (!fastColimaStarted)
                     {
                         _launchService.LogError("Failed to start Colima during fast-track launch");
                         return;
@@ -410,12 +410,12 @@ namespace OA_Launcher.Services
 
                 // Starting Colima is never cached because the VM can stop between launches.
                 UpdateStep("Start Colima", StepStatus.InProgress);
-                var colimaStarted2 = await _launchService.StartColimaAsync();
-                UpdateStep("Start Colima", colimaStarted2 ? StepStatus.Completed : StepStatus.Failed);
+                var colimaStarted = await _launchService.StartColimaAsync();
+                UpdateStep("Start Colima", colimaStarted ? StepStatus.Completed : StepStatus.Failed);
 
                 if (cancellationToken.IsCancellationRequested) return;
 
-                if (!colimaStarted2)
+                if (!colimaStarted)
                 {
                     // If the VM will not start, the container and service entries are cleared so
                     // they are not treated as done on the next launch.

@@ -215,7 +215,7 @@ namespace OA_Launcher.Services
         }
 
         // Check if a new version is available
-        public async Task<(bool isUpdateAvailable, Release? latestVersion)> CheckForUpdatesAsync(string? environment = null)
+        public async Task<(bool isUpdateAvailable, Release? latestRelease)> CheckForUpdatesAsync(string? environment = null)
         {
             try
             {
@@ -231,7 +231,7 @@ namespace OA_Launcher.Services
                 // Even though we get version from launcher config now, for compatibility,
                 // we still check the main config for a version and use whichever is higher
                 string mainConfigVersion = await GetVersionFromMainConfigAsync();
-                if (!string.IsNullOrEmpty(mainConfigVersion) && CompareVersions(mainConfigVersion, currentVersion))
+                if (!string.IsNullOrEmpty(mainConfigVersion) && IsSameOrNewerVersion(mainConfigVersion, currentVersion))
                 {
                     Console.WriteLine($"LauncherUpdateService: Found newer version {mainConfigVersion} in main config, using that instead of {currentVersion}");
                     currentVersion = mainConfigVersion;
@@ -403,7 +403,7 @@ namespace OA_Launcher.Services
                 };
                 
                 // Check if this is a newer version
-                bool isNewer = !CompareVersions(currentVersion, latestVersion);
+                bool isNewer = !IsSameOrNewerVersion(currentVersion, latestVersion);
                 Console.WriteLine($"LauncherUpdateService: Update available: {isNewer} (current: {currentVersion}, latest: {latestVersion})");
                 
                 if (isNewer)
@@ -769,8 +769,8 @@ exit 0
             }
         }
 
-        // Helper method to compare version strings (e.g., "v1.2.3" vs "v1.2.4")
-        private bool CompareVersions(string currentVersion, string latestVersion)
+        // True when the current version is the same as or newer than the latest (e.g., "v1.2.3" vs "v1.2.4")
+        private bool IsSameOrNewerVersion(string currentVersion, string latestVersion)
         {
             Console.WriteLine($"LauncherUpdateService: Comparing versions: current={currentVersion}, latest={latestVersion}");
             

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -58,7 +59,7 @@ public class WindowsUpdateService : ILauncherUpdateService
             activity?.SetTag("update.current_version", currentVersion);
 
             var configVersion = await GetVersionFromMainConfigAsync();
-            if (!string.IsNullOrEmpty(configVersion) && CompareVersions(configVersion, currentVersion))
+            if (!string.IsNullOrEmpty(configVersion) && IsSameOrNewerVersion(configVersion, currentVersion))
             {
                 currentVersion = configVersion;
                 _config.LauncherVersion = configVersion;
@@ -116,7 +117,7 @@ public class WindowsUpdateService : ILauncherUpdateService
             activity?.SetTag("update.latest_version", asset.Version);
             activity?.SetTag("update.asset_size", asset.AssetSize);
 
-            var updateResult = CompareVersions(currentVersion, asset.Version) ? UpdateCheckResult.UpToDate : UpdateCheckResult.UpdateAvailable;
+            var updateResult = IsSameOrNewerVersion(currentVersion, asset.Version) ? UpdateCheckResult.UpToDate : UpdateCheckResult.UpdateAvailable;
             activity?.SetTag("update.result", updateResult.ToString());
             return (updateResult, asset);
         }
@@ -238,7 +239,7 @@ public class WindowsUpdateService : ILauncherUpdateService
             activity?.SetTag("update.staging_dir", stagingDir);
 
             ZipFile.ExtractToDirectory(downloadedPath, stagingDir, overwriteFiles: true);
-            TracingUtility.AddEvent("update.staging.extracted", new System.Collections.Generic.Dictionary<string, object>
+            TracingUtility.AddEvent("update.staging.extracted", new Dictionary<string, object>
             {
                 ["staging_dir"] = stagingDir
             });
@@ -265,7 +266,7 @@ public class WindowsUpdateService : ILauncherUpdateService
                 logPath: logPath);
 
             await File.WriteAllTextAsync(helperPath, script);
-            TracingUtility.AddEvent("update.helper.written", new System.Collections.Generic.Dictionary<string, object>
+            TracingUtility.AddEvent("update.helper.written", new Dictionary<string, object>
             {
                 ["helper_path"] = helperPath,
                 ["parent_pid"] = Environment.ProcessId,
@@ -295,7 +296,7 @@ public class WindowsUpdateService : ILauncherUpdateService
                 return (false, "Failed to spawn update helper");
             }
 
-            TracingUtility.AddEvent("update.install.exiting_for_helper", new System.Collections.Generic.Dictionary<string, object>
+            TracingUtility.AddEvent("update.install.exiting_for_helper", new Dictionary<string, object>
             {
                 ["helper_pid"] = helper.Id
             });
@@ -354,7 +355,7 @@ public class WindowsUpdateService : ILauncherUpdateService
         }
         catch (Exception ex)
         {
-            TracingUtility.AddEvent("update.staging.config_patch_failed", new System.Collections.Generic.Dictionary<string, object>
+            TracingUtility.AddEvent("update.staging.config_patch_failed", new Dictionary<string, object>
             {
                 ["error"] = ex.Message
             });
@@ -499,7 +500,7 @@ public class WindowsUpdateService : ILauncherUpdateService
         await File.WriteAllTextAsync(_launcherConfigPath, json);
     }
 
-    private static bool CompareVersions(string firstVersion, string secondVersion)
+    private static bool IsSameOrNewerVersion(string firstVersion, string secondVersion)
     {
         // Returns true if firstVersion is greater than or equal to secondVersion
         try
@@ -611,7 +612,7 @@ public class WindowsUpdateService : ILauncherUpdateService
             var serializerOptions = new JsonSerializerOptions { WriteIndented = true };
             await File.WriteAllTextAsync(userConfigPath, node.ToJsonString(serializerOptions));
 
-            TracingUtility.AddEvent("update.main_config.updated", new System.Collections.Generic.Dictionary<string, object>
+            TracingUtility.AddEvent("update.main_config.updated", new Dictionary<string, object>
             {
                 ["launcher_version"] = newVersion,
                 ["path"] = userConfigPath
@@ -619,7 +620,7 @@ public class WindowsUpdateService : ILauncherUpdateService
         }
         catch (Exception ex)
         {
-            TracingUtility.AddEvent("update.main_config.failed", new System.Collections.Generic.Dictionary<string, object>
+            TracingUtility.AddEvent("update.main_config.failed", new Dictionary<string, object>
             {
                 ["error"] = ex.Message,
                 ["path"] = userConfigPath

@@ -18,7 +18,7 @@ namespace OA_Launcher.ViewModels
     {
         private readonly LauncherUpdateService _updateService;
         private string _currentVersion = string.Empty;
-        private Release? _latestVersion;
+        private Release? _latestRelease;
         private string _statusMessage = "Checking for updates...";
         private bool _isCheckingForUpdates = true;
         private bool _isDownloading = false;
@@ -120,8 +120,8 @@ namespace OA_Launcher.ViewModels
             set => this.RaiseAndSetIfChanged(ref _currentVersion, value);
         }
         
-        public string? LatestVersion => _latestVersion?.Version;
-        public string? ReleaseNotes => _latestVersion?.ReleaseNotes;
+        public string? LatestVersion => _latestRelease?.Version;
+        public string? ReleaseNotes => _latestRelease?.ReleaseNotes;
         
         public string StatusMessage
         {
@@ -216,10 +216,10 @@ namespace OA_Launcher.ViewModels
         {
             // Release notes stay visible while downloading or installing, but are hidden during a
             // check, on error, without a release, or after success.
-            IsReleaseNotesVisible = !IsCheckingForUpdates && !HasError && _latestVersion != null && !IsSuccessMessageVisible;
+            IsReleaseNotesVisible = !IsCheckingForUpdates && !HasError && _latestRelease != null && !IsSuccessMessageVisible;
             // The update button needs a known release and no check, error, download, install or
             // success message in progress.
-            IsUpdateButtonVisible = !IsCheckingForUpdates && !HasError && _latestVersion != null && !IsDownloading && !IsUpdating && !IsSuccessMessageVisible;
+            IsUpdateButtonVisible = !IsCheckingForUpdates && !HasError && _latestRelease != null && !IsDownloading && !IsUpdating && !IsSuccessMessageVisible;
             // Skip is hidden only while work is running or after success, so the user can still
             // skip after an error.
             IsSkipButtonVisible = !IsDownloading && !IsUpdating && !IsSuccessMessageVisible;
@@ -244,19 +244,19 @@ namespace OA_Launcher.ViewModels
                 UpdateVisibility();
 
                 // Check for launcher-specific updates
-                var (updateAvailable, latestVersion) = await _updateService.CheckForUpdatesAsync(null);
+                var (updateAvailable, latestRelease) = await _updateService.CheckForUpdatesAsync(null);
 
                 // Both conditions must hold; an update flag without a release object is treated as
                 // no update.
-                if (updateAvailable && latestVersion != null)
+                if (updateAvailable && latestRelease != null)
                 {
-                    Console.WriteLine($"LauncherUpdateViewModel: Update available - current: {_currentVersion}, latest: {latestVersion.Version}");
-                    _latestVersion = latestVersion;
-                    StatusMessage = $"Update available: {latestVersion.Version}";
-                    DownloadSize = FormatFileSize(latestVersion.AssetSize);
+                    Console.WriteLine($"LauncherUpdateViewModel: Update available - current: {_currentVersion}, latest: {latestRelease.Version}");
+                    _latestRelease = latestRelease;
+                    StatusMessage = $"Update available: {latestRelease.Version}";
+                    DownloadSize = FormatFileSize(latestRelease.AssetSize);
                     Console.WriteLine($"LauncherUpdateViewModel: Asset size: {DownloadSize}");
 
-                    // LatestVersion and ReleaseNotes are computed from _latestVersion and have no
+                    // LatestVersion and ReleaseNotes are computed from _latestRelease and have no
                     // setters, so the view is only told about new values here.
                     this.RaisePropertyChanged(nameof(LatestVersion));
                     this.RaisePropertyChanged(nameof(ReleaseNotes));
@@ -264,14 +264,14 @@ namespace OA_Launcher.ViewModels
                     UpdateVisibility();
                     // The log shows at most the first 100 characters of the notes. If the notes
                     // are null, nothing is printed before the dots.
-                    Console.WriteLine($"LauncherUpdateViewModel: Release notes: {latestVersion.ReleaseNotes?.Substring(0, Math.Min(100, latestVersion.ReleaseNotes?.Length ?? 0))}...");
+                    Console.WriteLine($"LauncherUpdateViewModel: Release notes: {latestRelease.ReleaseNotes?.Substring(0, Math.Min(100, latestRelease.ReleaseNotes?.Length ?? 0))}...");
                     IsCheckingForUpdates = false;
                     UpdateVisibility();
                     return true;
                 }
                 else
                 {
-                    Console.WriteLine($"LauncherUpdateViewModel: No updates available or latest version is null. updateAvailable={updateAvailable}, latestVersion={latestVersion?.Version ?? "null"}");
+                    Console.WriteLine($"LauncherUpdateViewModel: No updates available or latest version is null. updateAvailable={updateAvailable}, latestVersion={latestRelease?.Version ?? "null"}");
                     StatusMessage = "No updates available";
                     IsCheckingForUpdates = false;
                     UpdateVisibility();
@@ -318,10 +318,10 @@ namespace OA_Launcher.ViewModels
             {
                 // Without a known release the operation ends quietly and none of the update events
                 // are recorded.
-                if (_latestVersion == null) return;
+                if (_latestRelease == null) return;
                 
-                activity?.SetTag("launcher.update.version", _latestVersion.Version);
-                activity?.SetTag("launcher.update.size", _latestVersion.AssetSize);
+                activity?.SetTag("launcher.update.version", _latestRelease.Version);
+                activity?.SetTag("launcher.update.size", _latestRelease.AssetSize);
                 
                 TracingUtility.AddEvent("launcher.update.started", null);
                 
@@ -336,7 +336,7 @@ namespace OA_Launcher.ViewModels
                 
                 TracingUtility.AddEvent("launcher.update.download.started", null);
                 
-                var (success, error, downloadedFilePath) = await _updateService.DownloadUpdateAsync(_latestVersion, progress);
+                var (success, error, downloadedFilePath) = await _updateService.DownloadUpdateAsync(_latestRelease, progress);
 
                 if (success && downloadedFilePath != null)
                 {
@@ -346,7 +346,7 @@ namespace OA_Launcher.ViewModels
                     UpdateVisibility();
 
                     // Launcher updates don't require exe files, just files from zip
-                    var (installSuccess, installError) = await _updateService.InstallUpdateAsync(downloadedFilePath, _latestVersion.Version, "");
+                    var (installSuccess, installError) = await _updateService.InstallUpdateAsync(downloadedFilePath, _latestRelease.Version, "");
 
                     if (installSuccess)
                     {
@@ -413,7 +413,7 @@ namespace OA_Launcher.ViewModels
             await TracingUtility.TraceOperationAsync("LauncherUpdateViewModel.Retry", async (activity) =>
             {
                 activity?.SetTag("launcher.retry.checking", IsCheckingForUpdates);
-                activity?.SetTag("launcher.retry.has_version", _latestVersion != null);
+                activity?.SetTag("launcher.retry.has_version", _latestRelease != null);
                 
                 TracingUtility.AddEvent("launcher.retry.started", null);
                 
@@ -424,7 +424,7 @@ namespace OA_Launcher.ViewModels
                 
                 // Retry checks for updates again if no release is known yet or the last check did
                 // not finish. Otherwise it repeats the download and install of the known release.
-                if (IsCheckingForUpdates || _latestVersion == null)
+                if (IsCheckingForUpdates || _latestRelease == null)
                 {
                     TracingUtility.AddEvent("launcher.retry.check_updates", null);
                     await CheckForUpdatesAsync();

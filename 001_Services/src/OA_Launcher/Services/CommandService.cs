@@ -26,7 +26,7 @@ namespace OA_Launcher.Services
                 // Matching is by plain substring anywhere in arguments and applies to any command.
                 // Arguments containing "info", "status" or "--version", for example, run untraced
                 // here even for non-docker commands.
-                return await RunDockerCommandSilentAsync(command, arguments, cancellationToken);
+                return await RunCommandSilentAsync(command, arguments, cancellationToken);
             }
             
             return await TracingUtility.TraceOperationAsync("CommandService.RunCommand", async (activity) =>
@@ -176,7 +176,7 @@ namespace OA_Launcher.Services
             // Skip tracing for status check commands to reduce noise
             if (IsStatusCheckCommand(arguments))
             {
-                return await RunDockerCommandSilentAsync("docker", arguments, cancellationToken);
+                return await RunCommandSilentAsync("docker", arguments, cancellationToken);
             }
             
             return await TracingUtility.TraceOperationAsync("CommandService.RunDockerCommand", async (activity) =>
@@ -223,7 +223,7 @@ namespace OA_Launcher.Services
         /// <summary>
         /// Runs a Docker command without tracing (for frequent status checks).
         /// </summary>
-        public async Task<CommandResult> RunDockerCommandSilentAsync(string command, string arguments, CancellationToken cancellationToken = default)
+        public async Task<CommandResult> RunCommandSilentAsync(string command, string arguments, CancellationToken cancellationToken = default)
         {
             // Uses the same result mapping as RunCommandAsync, including -1 for exceptions, but
             // creates no activity or events.
