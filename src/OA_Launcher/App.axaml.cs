@@ -150,7 +150,7 @@ public partial class App : Application
         }
     }
     
-    private void OnApplicationExit(object? sender, Avalonia.Controls.ApplicationLifetimes.ControlledApplicationLifetimeExitEventArgs e)
+    private void OnApplicationExit(object? sender, ControlledApplicationLifetimeExitEventArgs e)
     {
         // Stop WebSocket service when application exits
         if (_webSocketService != null)
@@ -158,7 +158,7 @@ public partial class App : Application
             Console.WriteLine("App: Stopping WebSocket service");
             // The server is stopped before Dispose is called.
             _webSocketService.StopServer();
-            _webSocketService?.Dispose();
+            _webSocketService.Dispose();
         }
         
         // Dispose Telemetry service
@@ -173,7 +173,7 @@ public partial class App : Application
     /// This is an async void event handler, so any exception escaping it would reach the
     /// dispatcher; the whole body is wrapped in try/catch for that reason.
     /// </summary>
-    private async void OnApplicationStartup(object? sender, Avalonia.Controls.ApplicationLifetimes.ControlledApplicationLifetimeStartupEventArgs e)
+    private async void OnApplicationStartup(object? sender, ControlledApplicationLifetimeStartupEventArgs e)
     {
         Console.WriteLine("App: OnApplicationStartup called");
         if (_desktopLifetime is null)
@@ -186,7 +186,7 @@ public partial class App : Application
         {
             Console.WriteLine("App: Creating LauncherUpdateManager for update check");
             // Check for updates first, before showing the main window
-            var updateManager = new LauncherUpdateManager(null); // Pass null instead of placeholder window
+            var updateManager = new LauncherUpdateManager(null); // No owner window
             
             Console.WriteLine("App: Starting update check");
             // The owner is null, so any update window is shown as a top-level window. When that

@@ -17,7 +17,7 @@ public class AppConfig
     public string WebsocketServerAddress { get; set; } = "ws://localhost:50051";
 
     [JsonPropertyName("environment")]
-    public string Environment { get; set; } = "PROD"; // Default to PROD, can be QA or REL as well.
+    public string Environment { get; set; } = "PROD"; // Default to PROD, can be QA or UAT as well.
 
     /// <summary>
     /// "{env}" is filled from Environment by GetParsedReleaseUrl. For example, "PROD" gives
@@ -44,7 +44,7 @@ public class AppConfig
     /// <summary>
     /// Gets the version for the specified environment
     /// </summary>
-    /// <param name="environment">The environment to get the version for (e.g., "PROD", "QA", "REL")</param>
+    /// <param name="environment">The environment to get the version for (e.g., "PROD", "QA", "UAT")</param>
     /// <returns>The version string if the environment exists, empty string otherwise</returns>
     public string GetAppVersion(string environment)
     {
@@ -82,7 +82,7 @@ public class AppConfig
     /// <summary>
     /// Sets the version for the specified environment
     /// </summary>
-    /// <param name="environment">The environment to set the version for (e.g., "PROD", "QA", "REL")</param>
+    /// <param name="environment">The environment to set the version for (e.g., "PROD", "QA", "UAT")</param>
     /// <param name="version">The version string to set</param>
     public void SetAppVersion(string environment, string version)
     {

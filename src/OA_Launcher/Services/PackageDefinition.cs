@@ -18,7 +18,7 @@ public class PackageDefinition
     public string Version { get; set; }
     
     /// <summary>
-    /// Platform and architecture
+    /// Kind of file: a binary, or a tar or zip archive
     /// </summary>
     public PackageType Type { get; set; }
     

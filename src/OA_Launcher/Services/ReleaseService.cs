@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -53,7 +54,7 @@ namespace OA_Launcher.Services
                     Console.WriteLine($"Getting OA app release from URL: {releaseUrl} for version: {targetVersion}");
                     return await GetSpecificVersionReleaseAsync(releaseUrl, targetVersion, cancellationToken);
                 },
-                new System.Collections.Generic.Dictionary<string, object>
+                new Dictionary<string, object>
                 {
                     ["operation.type"] = "get_oa_app_release"
                 });
@@ -82,7 +83,7 @@ namespace OA_Launcher.Services
                     Console.WriteLine($"Getting App Store release from URL: {baseUrl} for version: {targetVersion}");
                     return await GetSpecificVersionReleaseAsync(baseUrl, targetVersion, cancellationToken);
                 },
-                new System.Collections.Generic.Dictionary<string, object>
+                new Dictionary<string, object>
                 {
                     ["operation.type"] = "get_appstore_release"
                 });
@@ -106,7 +107,7 @@ namespace OA_Launcher.Services
                     Console.WriteLine($"Getting Database release from URL: {releaseUrl}");
                     return await GetReleaseFromUrlAsync(releaseUrl, cancellationToken);
                 },
-                new System.Collections.Generic.Dictionary<string, object>
+                new Dictionary<string, object>
                 {
                     ["operation.type"] = "get_database_release"
                 });
@@ -129,7 +130,7 @@ namespace OA_Launcher.Services
                     var latestRelease = await GetDatabaseReleaseAsync(cancellationToken);
                     if (latestRelease == null)
                     {
-                        TracingUtility.AddEvent("database.update_check_failed", new System.Collections.Generic.Dictionary<string, object>
+                        TracingUtility.AddEvent("database.update_check_failed", new Dictionary<string, object>
                         {
                             ["reason"] = "failed_to_get_latest_release"
                         });
@@ -154,7 +155,7 @@ namespace OA_Launcher.Services
                                 // including a lower latest version or a case change, counts as an
                                 // update.
                                 updateAvailable = currentVersion != latestVersion;
-                                TracingUtility.AddEvent("database.version_comparison", new System.Collections.Generic.Dictionary<string, object>
+                                TracingUtility.AddEvent("database.version_comparison", new Dictionary<string, object>
                                 {
                                     ["current_version"] = currentVersion,
                                     ["latest_version"] = latestVersion,
@@ -165,7 +166,7 @@ namespace OA_Launcher.Services
                         catch (Exception ex)
                         {
                             // If we can't read current version, assume update is needed
-                            TracingUtility.AddEvent("database.version_check_error", new System.Collections.Generic.Dictionary<string, object>
+                            TracingUtility.AddEvent("database.version_check_error", new Dictionary<string, object>
                             {
                                 ["error"] = ex.Message
                             });
@@ -175,7 +176,7 @@ namespace OA_Launcher.Services
                     else
                     {
                         // Database doesn't exist or is invalid
-                        TracingUtility.AddEvent("database.file_not_found_or_invalid", new System.Collections.Generic.Dictionary<string, object>
+                        TracingUtility.AddEvent("database.file_not_found_or_invalid", new Dictionary<string, object>
                         {
                             ["path"] = currentDbPath,
                             ["exists"] = File.Exists(currentDbPath),
@@ -185,7 +186,7 @@ namespace OA_Launcher.Services
 
                     return (updateAvailable, latestVersion, currentVersion);
                 },
-                new System.Collections.Generic.Dictionary<string, object>
+                new Dictionary<string, object>
                 {
                     ["operation.type"] = "check_database_updates"
                 });
@@ -196,35 +197,35 @@ namespace OA_Launcher.Services
         /// </summary>
         /// <param name="cancellationToken">Cancellation token</param>
         /// <returns>Dictionary with release information</returns>
-        public async Task<System.Collections.Generic.Dictionary<string, Release>> GetAllReleasesAsync(CancellationToken cancellationToken = default)
+        public async Task<Dictionary<string, Release>> GetAllReleasesAsync(CancellationToken cancellationToken = default)
         {
             return await TracingUtility.TraceOperationAsync(
                 "ReleaseService.GetAllReleases",
                 async activity =>
                 {
-                    var results = new System.Collections.Generic.Dictionary<string, Release>();
+                    var results = new Dictionary<string, Release>();
                     
                     // Run all requests in parallel
                     var tasks = new[]
                     {
-                        System.Threading.Tasks.Task.Run(async () =>
+                        Task.Run(async () =>
                         {
                             var release = await GetOAAppReleaseAsync(cancellationToken);
-                            return new System.Collections.Generic.KeyValuePair<string, Release>("oa_app", release);
+                            return new KeyValuePair<string, Release>("oa_app", release);
                         }, cancellationToken),
-                        System.Threading.Tasks.Task.Run(async () =>
+                        Task.Run(async () =>
                         {
                             var release = await GetAppStoreReleaseAsync(cancellationToken);
-                            return new System.Collections.Generic.KeyValuePair<string, Release>("appstore", release);
+                            return new KeyValuePair<string, Release>("appstore", release);
                         }, cancellationToken),
-                        System.Threading.Tasks.Task.Run(async () =>
+                        Task.Run(async () =>
                         {
                             var release = await GetDatabaseReleaseAsync(cancellationToken);
-                            return new System.Collections.Generic.KeyValuePair<string, Release>("database", release);
+                            return new KeyValuePair<string, Release>("database", release);
                         }, cancellationToken)
                     };
 
-                    var completedTasks = await System.Threading.Tasks.Task.WhenAll(tasks);
+                    var completedTasks = await Task.WhenAll(tasks);
                     
                     foreach (var result in completedTasks)
                     {
@@ -232,7 +233,7 @@ namespace OA_Launcher.Services
                     }
 
                     // Indexing is safe here because every task always contributes its key.
-                    TracingUtility.AddEvent("release.all_fetched", new System.Collections.Generic.Dictionary<string, object>
+                    TracingUtility.AddEvent("release.all_fetched", new Dictionary<string, object>
                     {
                         ["oa_app_success"] = results["oa_app"] != null,
                         ["appstore_success"] = results["appstore"] != null,
@@ -241,7 +242,7 @@ namespace OA_Launcher.Services
 
                     return results;
                 },
-                new System.Collections.Generic.Dictionary<string, object>
+                new Dictionary<string, object>
                 {
                     ["operation.type"] = "get_all_releases"
                 });
@@ -259,7 +260,7 @@ namespace OA_Launcher.Services
             // Empty input is rejected before any request is sent.
             if (string.IsNullOrEmpty(releasesUrl) || string.IsNullOrEmpty(targetVersion))
             {
-                TracingUtility.AddEvent("release.specific_version_fetch_failed", new System.Collections.Generic.Dictionary<string, object>
+                TracingUtility.AddEvent("release.specific_version_fetch_failed", new Dictionary<string, object>
                 {
                     ["reason"] = "empty_url_or_version",
                     ["url"] = releasesUrl ?? "null",
@@ -270,7 +271,7 @@ namespace OA_Launcher.Services
 
             try
             {
-                TracingUtility.AddEvent("release.specific_version_fetch_started", new System.Collections.Generic.Dictionary<string, object>
+                TracingUtility.AddEvent("release.specific_version_fetch_started", new Dictionary<string, object>
                 {
                     ["url"] = releasesUrl,
                     ["target_version"] = targetVersion
@@ -281,7 +282,7 @@ namespace OA_Launcher.Services
                 
                 if (!response.IsSuccessStatusCode)
                 {
-                    TracingUtility.AddEvent("release.specific_version_fetch_failed", new System.Collections.Generic.Dictionary<string, object>
+                    TracingUtility.AddEvent("release.specific_version_fetch_failed", new Dictionary<string, object>
                     {
                         ["url"] = releasesUrl,
                         ["status_code"] = (int)response.StatusCode,
@@ -295,7 +296,7 @@ namespace OA_Launcher.Services
                 
                 if (string.IsNullOrWhiteSpace(jsonContent))
                 {
-                    TracingUtility.AddEvent("release.specific_version_fetch_failed", new System.Collections.Generic.Dictionary<string, object>
+                    TracingUtility.AddEvent("release.specific_version_fetch_failed", new Dictionary<string, object>
                     {
                         ["url"] = releasesUrl,
                         ["reason"] = "empty_response",
@@ -326,7 +327,7 @@ namespace OA_Launcher.Services
                         // continues with later elements.
                         if (release != null)
                         {
-                            TracingUtility.AddEvent("release.specific_version_found", new System.Collections.Generic.Dictionary<string, object>
+                            TracingUtility.AddEvent("release.specific_version_found", new Dictionary<string, object>
                             {
                                 ["url"] = releasesUrl,
                                 ["target_version"] = targetVersion,
@@ -338,7 +339,7 @@ namespace OA_Launcher.Services
                     }
                 }
 
-                TracingUtility.AddEvent("release.specific_version_not_found", new System.Collections.Generic.Dictionary<string, object>
+                TracingUtility.AddEvent("release.specific_version_not_found", new Dictionary<string, object>
                 {
                     ["url"] = releasesUrl,
                     ["target_version"] = targetVersion,
@@ -348,7 +349,7 @@ namespace OA_Launcher.Services
             }
             catch (OperationCanceledException)
             {
-                TracingUtility.AddEvent("release.specific_version_fetch_cancelled", new System.Collections.Generic.Dictionary<string, object>
+                TracingUtility.AddEvent("release.specific_version_fetch_cancelled", new Dictionary<string, object>
                 {
                     ["url"] = releasesUrl,
                     ["target_version"] = targetVersion
@@ -357,7 +358,7 @@ namespace OA_Launcher.Services
             }
             catch (Exception ex)
             {
-                TracingUtility.AddEvent("release.specific_version_fetch_failed", new System.Collections.Generic.Dictionary<string, object>
+                TracingUtility.AddEvent("release.specific_version_fetch_failed", new Dictionary<string, object>
                 {
                     ["url"] = releasesUrl,
                     ["target_version"] = targetVersion,
@@ -392,7 +393,7 @@ namespace OA_Launcher.Services
         {
             if (string.IsNullOrEmpty(url))
             {
-                TracingUtility.AddEvent("release.fetch_failed", new System.Collections.Generic.Dictionary<string, object>
+                TracingUtility.AddEvent("release.fetch_failed", new Dictionary<string, object>
                 {
                     ["reason"] = "empty_url"
                 });
@@ -401,7 +402,7 @@ namespace OA_Launcher.Services
 
             try
             {
-                TracingUtility.AddEvent("release.fetch_started", new System.Collections.Generic.Dictionary<string, object>
+                TracingUtility.AddEvent("release.fetch_started", new Dictionary<string, object>
                 {
                     ["url"] = url
                 });
@@ -411,7 +412,7 @@ namespace OA_Launcher.Services
                 
                 if (!response.IsSuccessStatusCode)
                 {
-                    TracingUtility.AddEvent("release.fetch_failed", new System.Collections.Generic.Dictionary<string, object>
+                    TracingUtility.AddEvent("release.fetch_failed", new Dictionary<string, object>
                     {
                         ["url"] = url,
                         ["status_code"] = (int)response.StatusCode,
@@ -424,7 +425,7 @@ namespace OA_Launcher.Services
                 
                 if (string.IsNullOrWhiteSpace(jsonContent))
                 {
-                    TracingUtility.AddEvent("release.fetch_failed", new System.Collections.Generic.Dictionary<string, object>
+                    TracingUtility.AddEvent("release.fetch_failed", new Dictionary<string, object>
                     {
                         ["url"] = url,
                         ["reason"] = "empty_response"
@@ -436,7 +437,7 @@ namespace OA_Launcher.Services
                 
                 if (release != null)
                 {
-                    TracingUtility.AddEvent("release.fetch_success", new System.Collections.Generic.Dictionary<string, object>
+                    TracingUtility.AddEvent("release.fetch_success", new Dictionary<string, object>
                     {
                         ["url"] = url,
                         ["version"] = release.Version,
@@ -445,7 +446,7 @@ namespace OA_Launcher.Services
                 }
                 else
                 {
-                    TracingUtility.AddEvent("release.fetch_failed", new System.Collections.Generic.Dictionary<string, object>
+                    TracingUtility.AddEvent("release.fetch_failed", new Dictionary<string, object>
                     {
                         ["url"] = url,
                         ["reason"] = "parse_error"
@@ -456,7 +457,7 @@ namespace OA_Launcher.Services
             }
             catch (OperationCanceledException)
             {
-                TracingUtility.AddEvent("release.fetch_cancelled", new System.Collections.Generic.Dictionary<string, object>
+                TracingUtility.AddEvent("release.fetch_cancelled", new Dictionary<string, object>
                 {
                     ["url"] = url
                 });
@@ -464,7 +465,7 @@ namespace OA_Launcher.Services
             }
             catch (Exception ex)
             {
-                TracingUtility.AddEvent("release.fetch_failed", new System.Collections.Generic.Dictionary<string, object>
+                TracingUtility.AddEvent("release.fetch_failed", new Dictionary<string, object>
                 {
                     ["url"] = url,
                     ["reason"] = "exception",

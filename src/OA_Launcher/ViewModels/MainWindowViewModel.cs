@@ -12,7 +12,6 @@ using System.Text;
 using System.Text.Json;
 using System.Collections.Concurrent;
 using System.ComponentModel;
-using DateTime = System.DateTime;
 
 namespace OA_Launcher.ViewModels
 {
@@ -216,7 +215,7 @@ namespace OA_Launcher.ViewModels
         // successful install (which exits) makes the switch.
         private string _environmentBeforeSwitch = "";
 
-        // Add field for command backing
+        // Backing fields of the log and colima commands
         private ReactiveCommand<Unit, Unit> _openLogsCommand;
         private ReactiveCommand<Unit, Unit> _fixColimaCommand;
         
@@ -259,7 +258,7 @@ namespace OA_Launcher.ViewModels
             OAAppChangelog = "";
             ServiceStatusMessage = "";
             
-            // Initialize new properties
+            // Initialize database and service-appstore properties
             DatabaseCurrentVersion = "Unknown";
             DatabaseLatestVersion = "Unknown";
             ServiceAppstoreCurrentVersion = "Unknown";
