@@ -50,8 +50,7 @@ namespace OA_Launcher.Services
                         }
                     }
 
-                    var newId = Guid.NewGuid();
-                    var idStr = newId.ToString();
+                    var idStr = Guid.NewGuid().ToString();
                     // The ID is written in the hyphenated 36-character form that Guid.TryParse
                     // accepts on the next start.
                     File.WriteAllText(idPath, idStr);
@@ -61,10 +60,9 @@ namespace OA_Launcher.Services
                 catch
                 {
                     // Fallback: generate ephemeral ID
-                    var fallback = Guid.NewGuid();
                     // The fallback is cached for the process but never written to disk, so a
                     // failed read or write gives a different ID on each launch.
-                    _cachedDeviceId = fallback.ToString();
+                    _cachedDeviceId = Guid.NewGuid().ToString();
                     return _cachedDeviceId;
                 }
             }
